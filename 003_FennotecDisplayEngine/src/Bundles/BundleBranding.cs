@@ -1,0 +1,26 @@
+using Fennotec.DisplayEngine.Models;
+
+namespace Fennotec.DisplayEngine.Bundles;
+
+public sealed class BundleBrandingRequest
+{
+    public string? DisplayName { get; set; }
+    public string? LogoSourcePath { get; set; }
+    public bool ShowOnHolding { get; set; }
+    public BundleBrandOverlayRequest? Overlay { get; set; }
+}
+
+public sealed class BundleBrandOverlayRequest
+{
+    public bool Enabled { get; set; }
+    public OverlayCorner Corner { get; set; } = OverlayCorner.BottomRight;
+    /// <summary>
+    /// Logo size as a percentage, 6 by default; the measuring base is set by the renderer.
+    /// </summary>
+    public double SizePercent { get; set; } = 6;
+    /// <summary>
+    /// Opacity on a 0 to 1 scale; 0.6 leaves the logo partly transparent.
+    /// </summary>
+    public double Opacity { get; set; } = 0.6;
+    public double MarginPercent { get; set; } = 2;
+}
