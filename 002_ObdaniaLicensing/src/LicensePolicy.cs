@@ -33,7 +33,7 @@ public static class LicensePolicy
 {
     /// <summary>
     /// The decision. A revoked entitlement is refused first; no entitlement fails CLOSED: every
-    /// state but Licensed, Trial and OfflineGrace may NOT start a new session. A Licensed
+    /// state but Licensed, Trial and InGrace may NOT start a new session. A Licensed
     /// entitlement past its expiry keeps starting sessions for the offline grace; an overdue Trial
     /// (by the clock or as reported by the server) gets no grace.
     /// </summary>
@@ -48,7 +48,7 @@ public static class LicensePolicy
         switch (facts.Kind)
         {
             case LicenseKind.None:
-                return new EntitlementDecision(EntitlementState.None, false, null, null);
+                return new EntitlementDecision(EntitlementState.Unlicensed, false, null, null);
             case LicenseKind.Trial:
                 // A trial has no grace: once the server flags it or the clock passes expiry it
                 // stops at once with zero days.
@@ -63,11 +63,11 @@ public static class LicensePolicy
                 // sessions may start until day 17, and the days shown count toward day 17, not day
                 // 10.
                 return nowUtc <= facts.ExpiresUtc + grace
-                    ? new EntitlementDecision(EntitlementState.OfflineGrace, true, facts.ExpiresUtc, DaysLeft(facts.ExpiresUtc + grace, nowUtc))
+                    ? new EntitlementDecision(EntitlementState.InGrace, true, facts.ExpiresUtc, DaysLeft(facts.ExpiresUtc + grace, nowUtc))
                     : new EntitlementDecision(EntitlementState.Expired, false, facts.ExpiresUtc, 0);
             // Unknown kinds fail closed, the same as having no entitlement.
             default:
-                return new EntitlementDecision(EntitlementState.None, false, null, null);
+                return new EntitlementDecision(EntitlementState.Unlicensed, false, null, null);
         }
     }
 

@@ -65,7 +65,7 @@ public sealed class LicenseService : ILicenseGate, IDisposable
     /// <summary>
     /// Starts blocked: until Evaluate runs, no new session may start.
     /// </summary>
-    private EntitlementDecision _current = new(EntitlementState.Unlicensed, false);
+    private EntitlementDecision _current = new(EntitlementState.Unlicensed, false, null, null);
 
     /// <summary>The current answer to &quot;may I start a new session right now?&quot;.</summary>
     public EntitlementDecision Current => _current;
@@ -229,7 +229,7 @@ public sealed class LicenseService : ILicenseGate, IDisposable
         // Re-evaluates on every path, including failures, so the grace window is applied to the
         // current time.
         EntitlementDecision after = Evaluate();
-        return reached ? new LicenseCheckResult(after.CanStartNewSession ? LicenseCheckOutcome.Usable : LicenseCheckOutcome.Blocked, after.State)
+        return reached ? new LicenseCheckResult(after.CanStartNewSession ? LicenseCheckOutcome.Confirmed : LicenseCheckOutcome.Withdrawn, after.State)
                        : new LicenseCheckResult(LicenseCheckOutcome.Failed, after.State);
     }
 
@@ -488,7 +488,7 @@ public sealed class LicenseService : ILicenseGate, IDisposable
                 license.ValidUntil,
                 state.Revoked || unwritable,
                 state.LastVerifiedUtc,
-                TrialExpired: false);
+                ExpiredByServer: false);
         }
         // A licence, when present, decides alone; the trial is consulted only without one.
         DateTime? trialEnd = TrialEnd(state);
@@ -502,7 +502,7 @@ public sealed class LicenseService : ILicenseGate, IDisposable
             trialEnd,
             Revoked: false,
             state.LastVerifiedUtc,
-            TrialExpired: state.TrialExpiredByServer || unwritable);
+            ExpiredByServer: state.TrialExpiredByServer || unwritable);
     }
 
     /// <summary>

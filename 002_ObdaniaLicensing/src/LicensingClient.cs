@@ -4,17 +4,6 @@ using System.Text.Json;
 
 namespace Obdania.Licensing;
 
-/// <summary>Swappable seam used by higher-level orchestrators so they can be tested without real HTTP.</summary>
-public interface ILicensingApi
-{
-    Task<ActivateResponse> ActivateAsync(ActivateRequest request, CancellationToken cancellationToken = default);
-    Task<ActivationCounts> DeactivateAsync(DeactivateRequest request, CancellationToken cancellationToken = default);
-    Task<ValidateResponse> ValidateAsync(ValidateRequest request, CancellationToken cancellationToken = default);
-    Task<TrialRegisterResponse> RegisterTrialAsync(TrialRegisterRequest request, CancellationToken cancellationToken = default);
-    Task<TrialStatusResponse> TrialStatusAsync(string productId, string fingerprint, CancellationToken cancellationToken = default);
-    Task ResendKeyAsync(KeyResendRequest request, CancellationToken cancellationToken = default);
-}
-
 /// <summary>
 /// HTTP client for the Obdania licensing service's 6 endpoints. The client owns a
 /// <see cref="HttpClient"/> — construct one and reuse it.

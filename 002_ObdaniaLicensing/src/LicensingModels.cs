@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 
 namespace Obdania.Licensing;
 
+/// <summary>Swappable seam used by higher-level orchestrators so they can be tested without real HTTP.</summary>
 public interface ILicensingApi
 {
     Task<ActivateResponse> ActivateAsync(ActivateRequest request, CancellationToken cancellationToken = default);

@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-namespace Obdania.Licensing;
+namespace Obdania.Licensing.IdTokenProtocol;
 
 /// <summary>
 /// MachineLabel may be null and is then left out of the JSON, because the shared options skip nulls

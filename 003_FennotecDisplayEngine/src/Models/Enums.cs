@@ -228,26 +228,11 @@ public enum SortMode
     [JsonPropertyName("By Modified Date")] ModifiedDate
 }
 
-/// <summary>Whether collage slots change together or in phases.</summary>
-public enum SyncMode
-{
-    Synchronized,
-    Phased
-}
-
 /// <summary>The direction of a transition.</summary>
 public enum TransitionDirection
 {
     Forward,
     Backward
-}
-
-/// <summary>How fast transitions run.</summary>
-public enum TransitionSpeed
-{
-    Slow,
-    Normal,
-    Fast
 }
 
 /// <summary>The visual style of a transition.</summary>
