@@ -304,13 +304,13 @@ public partial class ExportBundleViewModel : ObservableObject
 
         var phase = progress.Phase switch
         {
-            BundleWritePhase.Snapshot => "Looking at the photos",
-            BundleWritePhase.DrmFocus => "Checking the photos",
-            BundleWritePhase.Transcode => "Preparing photos",
-            BundleWritePhase.MediaCopy => "Copying originals",
-            BundleWritePhase.Player => "Adding the player",
-            BundleWritePhase.Settings => "Finishing up",
-            BundleWritePhase.Catalog => "Finishing up",
+            BundleWritePhase.Scanning => "Looking at the photos",
+            BundleWritePhase.Hashing => "Checking the photos",
+            BundleWritePhase.WritingDerivatives => "Preparing photos",
+            BundleWritePhase.CopyingOriginals => "Copying originals",
+            BundleWritePhase.CopyingPlayer => "Adding the player",
+            BundleWritePhase.WritingManifest => "Finishing up",
+            BundleWritePhase.Finalizing => "Finishing up",
             _ => "Exporting"
         };
         // With a known total the text reads like "Copying originals — 3 of 12"; otherwise only the

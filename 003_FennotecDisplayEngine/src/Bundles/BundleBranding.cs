@@ -24,3 +24,24 @@ public sealed class BundleBrandOverlayRequest
     public double Opacity { get; set; } = 0.6;
     public double MarginPercent { get; set; } = 2;
 }
+
+/// <summary>
+/// Branding read from a bundle. The logo's absolute path is set only when the file is present.
+/// </summary>
+public sealed class BundleBranding
+{
+    public string? DisplayName { get; set; }
+    public string? LogoAssetRelativePath { get; set; }
+    public string? LogoAbsolutePath { get; set; }
+    public bool Holding { get; set; }
+    public BundleBrandOverlay? Overlay { get; set; }
+}
+
+public sealed class BundleBrandOverlay
+{
+    public bool Enabled { get; set; }
+    public OverlayCorner Corner { get; set; } = OverlayCorner.BottomRight;
+    public double SizePercent { get; set; } = 6;
+    public double Opacity { get; set; } = 0.6;
+    public double MarginPercent { get; set; } = 2;
+}

@@ -89,7 +89,7 @@ public static class BundleReader
         // 2. Version dispatch. min_reader_version is the refuse-to-open gate; format_version alone
         // would let a future bundle open and silently behave like v1.
         if (manifest.MinReaderVersion.Value > 1)
-            return BundleOpenResult.Failed(new BundleError(BundleErrorCode.UnsupportedFormatVersion,
+            return BundleOpenResult.Failed(new BundleError(BundleErrorCode.UnsupportedFutureVersion,
                 $"Bundle requires reader version {manifest.MinReaderVersion.Value}; this reader is version {1}.")
             {
                 Path = root,
@@ -112,9 +112,9 @@ public static class BundleReader
         var integrity = new BundleIntegrity(manifest.Items.Count);
         var items = new List<BundleMediaItem>(manifest.Items.Count);
 
-        // Verification None skips the decode probe; Full adds the hash check on top of decoding.
+        // SizeAndCount skips the decode probe; Full adds the hash check on top of decoding.
         var probe = options.AssetProbe ?? WicBundleAssetProbe.Instance;
-        var canRead = options.Verification != BundleVerification.None;
+        var canRead = options.Verification != BundleVerification.SizeAndCount;
 
         long expectedAssetBytes = 0;
         long resolvedAssetBytes = 0;
@@ -265,7 +265,7 @@ public static class BundleReader
 
         if (integrity.OriginalsIncomplete)
         {
-            reports.Add(new BundleReport(BundleReportCode.OriginalsIncomplete,
+            reports.Add(new BundleReport(BundleReportCode.OriginalsMissing,
                 $"{integrity.MissingOriginalCount} of {integrity.ExpectedOriginalCount} originals are absent or short. " +
                 $"Playback is unaffected."));
         }
@@ -276,7 +276,7 @@ public static class BundleReader
         {
             // Integrity is still returned on failure so the caller can show what was declared and
             // missed.
-            return BundleOpenResult.Failed(new BundleError(BundleErrorCode.NoResolvableItems,
+            return BundleOpenResult.Failed(new BundleError(BundleErrorCode.NoPlayableMedia,
                 $"Manifest declared {integrity.ManifestItemCount} items; none of them resolved to a usable asset.")
             { Path = root, Integrity = integrity }, reports, integrity);
         }

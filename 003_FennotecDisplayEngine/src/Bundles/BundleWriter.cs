@@ -280,7 +280,7 @@ public static class BundleWriter
             var playback = request.Playback ?? new BundlePlaybackPreferences();
             // A Shuffle sort with no seed gets a new random seed here. Once it is written to the
             // manifest, every player of this bundle shows the same order.
-            if (playback.Sort == SlideshowSort.Shuffle && playback.ShuffleSeed is null)
+            if (playback.Sort == BundleSort.Random && playback.ShuffleSeed is null)
             {
                 // A fresh order per export; freezing it here is what lets a stick promise one
                 // stable order.
@@ -289,7 +289,7 @@ public static class BundleWriter
 
             // The seed is reported only for Shuffle. Any other sort reports null even if the
             // preferences carried a seed.
-            result.ShuffleSeed = playback.Sort == SlideshowSort.Shuffle ? playback.ShuffleSeed : null;
+            result.ShuffleSeed = playback.Sort == BundleSort.Random ? playback.ShuffleSeed : null;
 
             // This must be built after the item loop and the player copy: Counts reads the asset,
             // original and byte totals those steps added to the result.

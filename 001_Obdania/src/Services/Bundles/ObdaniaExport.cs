@@ -175,7 +175,7 @@ public static class ObdaniaBundleExport
             DestinationDirectory = options.DestinationDirectory,
             BundleFolderName = title,
             Title = title,
-            Flavor = BundleFlavor.Collage,
+            Flavor = BundleFlavor.WithPlayer,
             IncludeOriginals = null,
             IncludeVideos = config.IncludeVideos,
             IncludeSourceNames = true,
@@ -225,8 +225,8 @@ public static class ObdaniaBundleExport
             Loop = true,
             ReshuffleOnLoop = false,
             Sort = sort,
-            ShuffleSeed = sort == BundleSort.Shuffle ? BundleWriter.NewShuffleSeed() : null,
-            Crossfade = plan.Transition != PlaybackTransition.Cut,
+            ShuffleSeed = sort == BundleSort.Random ? BundleWriter.NewShuffleSeed() : null,
+            Crossfade = plan.Transition != TransitionStyle.None,
             TransitionSeconds = plan.TransitionSeconds,
             ShowImageInfo = false,
             ShowProgress = false,
@@ -267,15 +267,15 @@ public static class ObdaniaBundleExport
 
         return result.ErrorCode switch
         {
-            BundleWriteErrorCode.SourceNotFound =>
+            BundleWriteErrorCode.NoSourceMedia =>
                 "There are no photos to export yet. Choose a folder with photos in it.",
-            BundleWriteErrorCode.DestinationInaccessible =>
+            BundleWriteErrorCode.DestinationUnwritable =>
                 "Couldn't write to that folder. Choose another destination and try again.",
             BundleWriteErrorCode.Cancelled =>
                 "Export cancelled. Nothing was left behind.",
-            BundleWriteErrorCode.PayloadMissing =>
+            BundleWriteErrorCode.PlayerPayloadMissing =>
                 "The built-in player is missing from this installation, so the slideshow couldn't be exported.",
-            BundleWriteErrorCode.PayloadStale =>
+            BundleWriteErrorCode.PlayerTooOldForBundle =>
                 "The built-in player in this installation is too old to play this slideshow.",
             _ => string.IsNullOrWhiteSpace(result.ErrorMessage)
                 ? "The export didn't finish. Nothing was left behind."
