@@ -305,6 +305,30 @@ public sealed class LicenseService : ILicenseGate, IDisposable
     }
 
     /// <summary>
+    /// Releases this device's activation so the key can be used on another one. The stored
+    /// licence is deleted only once the server has agreed; a refusal changes nothing here.
+    /// </summary>
+    public async Task<ActivationCounts> DeactivateAsync(CancellationToken cancellationToken = default)
+    {
+        string? key = _store.LoadLicense()?.LicenseKey;
+        if (string.IsNullOrEmpty(key))
+        {
+            throw LicenseActivationException.NotActivated();
+        }
+        if (_api == null)
+        {
+            throw LicenseActivationException.FingerprintUnavailable();
+        }
+        string fingerprint = Fingerprint ?? throw LicenseActivationException.FingerprintUnavailable();
+        var request = new DeactivateRequest(LicensingConfig.ProductId, key, fingerprint);
+        // Exceptions from the api are not caught here; they reach the caller of DeactivateAsync.
+        ActivationCounts counts = await _api.DeactivateAsync(request, cancellationToken).ConfigureAwait(false);
+        _store.DeleteLicense();
+        Evaluate();
+        return counts;
+    }
+
+    /// <summary>
     /// Asks the server to resend this person's licence key (the restore flow).
     /// Does nothing when no server is configured.
     /// </summary>

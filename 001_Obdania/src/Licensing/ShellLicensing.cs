@@ -34,7 +34,7 @@ public static class ShellLicensing
         // thread, which is where the CommunityToolkit messenger relays
         // gate changes to the control panel.
         var synchronizationContext = new DispatcherSynchronizationContext(Dispatcher.CurrentDispatcher);
-        _service = new LicenseService(store, api, synchronizationContext: synchronizationContext);
+        _service = new LicenseService(store, api, syncContext: synchronizationContext);
         // Gate is swapped before OnLaunch, so the launch check already runs against the real
         // service.
         Gate = _service;

@@ -242,11 +242,11 @@ public partial class ActivationViewModel : ObservableObject
 					? "1 day left in your trial"
 					: $"{decision.DaysRemaining ?? 0} days left in your trial",
 
-				EntitlementState.TrialEnded   => "Your trial has ended",
+				EntitlementState.TrialExpired => "Your trial has ended",
 				EntitlementState.Licensed     => "This computer is licensed",
-				EntitlementState.Grace        => "Your license needs renewing",
-				EntitlementState.Inactive     => "Your license has ended",
-				EntitlementState.Invalid      => "This license is no longer valid",
+				EntitlementState.InGrace      => "Your license needs renewing",
+				EntitlementState.Expired      => "Your license has ended",
+				EntitlementState.Revoked      => "This license is no longer valid",
 
 				_                             => "Enter your license key",
 			};
@@ -260,21 +260,21 @@ public partial class ActivationViewModel : ObservableObject
 				EntitlementState.Trial => "Everything is available during the trial — nothing is held back. "
 					+ "Enter a license key whenever you're ready; you don't need to reinstall.",
 
-				EntitlementState.TrialEnded => "A slideshow that's already running is unaffected and will "
+				EntitlementState.TrialExpired => "A slideshow that's already running is unaffected and will "
 					+ "keep going. To start a new one, enter a license key below.",
 
 				EntitlementState.Licensed => "Nothing else to do. This computer will keep working whether "
 					+ "or not it has an internet connection. To move this license, or to use a different key "
 					+ "here, release this computer first.",
 
-				EntitlementState.Grace => "We haven't been able to confirm this license recently. Everything "
+				EntitlementState.InGrace => "We haven't been able to confirm this license recently. Everything "
 					+ "keeps working for now — renew, or reconnect this computer to the internet, when it's "
 					+ "convenient.",
 
-				EntitlementState.Inactive => "A slideshow that's already running is unaffected and will keep "
+				EntitlementState.Expired => "A slideshow that's already running is unaffected and will keep "
 					+ "going. To start a new one, renew the license and enter the key below.",
 
-				EntitlementState.Invalid => "A slideshow that's already running is unaffected and will keep "
+				EntitlementState.Revoked => "A slideshow that's already running is unaffected and will keep "
 					+ "going. Please contact support — if this license was refunded or replaced, they can "
 					+ "sort it out.",
 
@@ -355,20 +355,20 @@ public partial class ActivationViewModel : ObservableObject
 			// user to check the internet, and anything else is reported as a server-side failure.
 			return exception.ErrorCode switch
 			{
-				LicensingErrorCode.InvalidKey =>
+				LicensingErrorCode.KeyNotFound =>
 					"That key wasn't recognised. Check it against your purchase email — it's easy to miss a character.",
 
-				LicensingErrorCode.ActivationLimitReached =>
+				LicensingErrorCode.MaxActivations =>
 					"This license is already in use on the maximum number of computers. Release one of them "
 					+ "from its own license screen, or contact support to raise the limit.",
 
-				LicensingErrorCode.KeyRevoked =>
+				LicensingErrorCode.Revoked =>
 					"This license has been cancelled. Please contact support.",
 
-				LicensingErrorCode.KeyRefunded =>
+				LicensingErrorCode.Refunded =>
 					"This license was refunded, so it can't be used. Please contact support if that's unexpected.",
 
-				LicensingErrorCode.WrongProduct =>
+				LicensingErrorCode.ProductMismatch =>
 					"That key is for a different product.",
 
 				LicensingErrorCode.RateLimited =>

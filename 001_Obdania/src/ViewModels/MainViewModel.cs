@@ -909,19 +909,19 @@ public partial class MainViewModel : ObservableObject, IDisposable
         LicenseNotice = decision.State switch
         {
             EntitlementState.Trial => TrialLine(decision.DaysRemaining),
-            EntitlementState.Active => "Licensed.",
-            EntitlementState.ExpiredMaintenance => "Your license needs renewing. Everything keeps working for now.",
+            EntitlementState.Licensed => "Licensed.",
+            EntitlementState.InGrace => "Your license needs renewing. Everything keeps working for now.",
             EntitlementState.Expired => "Your license has ended. Renew it to start a new slideshow." + runningNote,
             EntitlementState.TrialExpired => "Your trial has ended. Add a license key to start a new slideshow." + runningNote,
             EntitlementState.Revoked => "This license is no longer valid. Please contact support." + runningNote,
-            EntitlementState.Missing => "Add a license key to start a slideshow.",
+            EntitlementState.Unlicensed => "Add a license key to start a slideshow.",
             _ => string.Empty
         };
 
         // Per LICENSING_NOTICE_CONTRACT.md: prominent when there's something to act
         // on — and for a trial only in its final days.
         IsLicenseNoticeProminent =
-            decision.State is EntitlementState.Missing or EntitlementState.TrialExpired or EntitlementState.ExpiredMaintenance
+            decision.State is EntitlementState.Unlicensed or EntitlementState.TrialExpired or EntitlementState.InGrace
                 or EntitlementState.Expired or EntitlementState.Revoked ||
             (decision.State == EntitlementState.Trial &&
              decision.DaysRemaining is <= TrialEmphasisThresholdDays);

@@ -395,9 +395,9 @@ public partial class SettingsViewModel : ObservableObject
         /// </summary>
         public static string ForLicenceCheck(LicenseCheckResult result) => result.Outcome switch
         {
-            LicenseCheckOutcome.ConfirmedOperating => LicenceConfirmed,
+            LicenseCheckOutcome.Confirmed => LicenceConfirmed,
             LicenseCheckOutcome.Withdrawn => LicenceWithdrawn,
-            LicenseCheckOutcome.CouldNotReach => LicenceCouldNotReach,
+            LicenseCheckOutcome.Failed => LicenceCouldNotReach,
             _ => LicenceNotChecked,
         };
 
