@@ -17,8 +17,8 @@ public sealed class CustomerBranding
     public string? DisplayName { get; set; }
 
     /// <summary>
-    /// Relative path of the uploaded logo inside <see cref="BrandingPaths.LogoDirectory"/>;
-    /// null = no logo.
+    /// Relative path of the uploaded logo inside <see cref="BrandingPaths.StorageFolder"/>
+    /// (<c>branding/logo.png</c>); null = no logo.
     /// </summary>
     public string? LogoFile { get; set; }
 

@@ -15,7 +15,7 @@ public static class PresetMapper
     public const double MinPhotoSeconds = 3, MaxPhotoSeconds = 30;
 
     public const double DefaultTransitionSeconds = 0.25;
-    public const TransitionStyle DefaultTransition = TransitionStyle.Push;
+    public const TransitionStyle DefaultTransition = TransitionStyle.KenBurns;
 
     /// <summary>Bounds for the manual transition seconds.</summary>
     public const double MinTransitionSeconds = 0, MaxTransitionSeconds = 2;
@@ -150,11 +150,11 @@ public static class PresetMapper
     }
 
     /// <summary>Maps the shell's overlay corner onto the engine's.</summary>
-    public static OverlayCorner EngineCornerFor(Obdania.Configuration.OverlayCorner corner) => corner switch
+    public static Fennotec.DisplayEngine.Models.OverlayCorner EngineCornerFor(Obdania.Configuration.OverlayCorner corner) => corner switch
     {
-        Obdania.Configuration.OverlayCorner.TopLeft => OverlayCorner.TopLeft,
-        Obdania.Configuration.OverlayCorner.TopRight => OverlayCorner.TopRight,
-        Obdania.Configuration.OverlayCorner.BottomLeft => OverlayCorner.BottomLeft,
-        _ => OverlayCorner.BottomRight,
+        Obdania.Configuration.OverlayCorner.TopLeft => Fennotec.DisplayEngine.Models.OverlayCorner.TopLeft,
+        Obdania.Configuration.OverlayCorner.TopRight => Fennotec.DisplayEngine.Models.OverlayCorner.TopRight,
+        Obdania.Configuration.OverlayCorner.BottomLeft => Fennotec.DisplayEngine.Models.OverlayCorner.BottomLeft,
+        _ => Fennotec.DisplayEngine.Models.OverlayCorner.BottomRight,
     };
 }

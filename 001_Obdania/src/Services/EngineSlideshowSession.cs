@@ -50,7 +50,7 @@ public sealed class EngineSlideshowSession : ISlideshowSession, IDisposable
             {
                 Images = items.ToList(),
                 AllFolderImages = items.ToList(),
-                OverrideSortMode = SortMode.Random,
+                OverrideSortMode = PresetMapper.SortModeFor(plan.Order),
                 // Unattended playback has to begin by itself.
                 StartPaused = false,
             };

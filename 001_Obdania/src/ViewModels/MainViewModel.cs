@@ -62,6 +62,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
     private CancellationTokenSource? _scan;
     private IReadOnlyList<ImageItem> _media = Array.Empty<ImageItem>();
     private bool _loading = true;
+    // False until StartUpAsync has acted, so no refresh before it stamps a stop on the session
+    // recovery is about to resume or hold.
+    private bool _startedUp;
 
     public MainViewModel()
         : this(new JsonConfigStore(), new PlaybackController(), new AutoStartService())
@@ -601,6 +604,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
                 RefreshWallState();
                 break;
         }
+
+        _startedUp = true;
     }
 
     /// <summary>Remembers where the window was left, so it opens there next time.</summary>
@@ -1005,9 +1010,9 @@ public partial class MainViewModel : ObservableObject, IDisposable
             _ => string.Empty
         };
 
-        // Any change to Stopped, including one raised by the controller, records the stop, not
-        // only the Stop command.
-        if (_playback.State == WallState.Stopped)
+        // Once start-up has acted, any change to Stopped, including one raised by the controller,
+        // records the stop, not only the Stop command.
+        if (_playback.State == WallState.Stopped && _startedUp)
         {
             RecordStopped();
         }
