@@ -91,9 +91,9 @@ public partial class CollageSlideshowSettingsStore : ObservableObject
     public void ToggleScrollDirection() => FlowScrollReversed = !FlowScrollReversed;
 
     public void ToggleOrientation() =>
-        FlowOrientation = FlowOrientation == FlowOrientation.Wall
-            ? FlowOrientation.ScrollingStrips
-            : FlowOrientation.Wall;
+        FlowOrientation = FlowOrientation == FlowOrientation.Vertical
+            ? FlowOrientation.Horizontal
+            : FlowOrientation.Vertical;
 
     /// <summary>
     /// An unknown preset name leaves the speed unchanged; only the first matching label applies.

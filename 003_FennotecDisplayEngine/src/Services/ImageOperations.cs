@@ -30,14 +30,14 @@ public sealed class ImageOperationResult
 
     /// <summary>
     /// The result as an engine notification, or <c>null</c> when there is no message.
-    /// A success with a message (only <c>ExportToDesktop</c> has one) reports as Info;
-    /// a failure reports as Warning.
+    /// A success with a message (only <c>ExportToDesktop</c> has one) reports as Success;
+    /// a failure reports as Error.
     /// </summary>
     public HostNotification? Notification =>
         string.IsNullOrEmpty(Message)
             ? null
             : new HostNotification(
-                Succeeded ? HostNotificationKind.Info : HostNotificationKind.Warning,
+                Succeeded ? HostNotificationKind.Success : HostNotificationKind.Error,
                 Title,
                 Message);
 

@@ -5,8 +5,8 @@ namespace Fennotec.DisplayEngine.Services;
 
 /// <summary>
 /// Delivers launch arguments to an already-running instance of the app over a local named pipe.
-/// The arguments are sent newline-joined on one line; the receiving side splits them back into
-/// an argument vector. The payload is treated as untrusted input.
+/// The arguments are sent NUL-joined on one line (a command-line argument cannot hold a NUL); the
+/// receiving side splits them back into an argument vector. The payload is treated as untrusted input.
 /// </summary>
 public static class SlideshowLaunchPipe
 {
@@ -29,8 +29,8 @@ public static class SlideshowLaunchPipe
         _log = null;
     }
 
-    /// <summary>The args are newline-joined.</summary>
-    private const char Separator = '\n';
+    /// <summary>The args are NUL-joined, so the joined line stays one line for ReadLine.</summary>
+    private const char Separator = '\0';
 
     // Optional diagnostics sink (a missing/failed pipe is otherwise silent by design).
     private static Action<string>? _log;

@@ -192,7 +192,7 @@ public class ThumbnailCache
 
     // Cache keys include the filter, so switching modes regenerates instead of cross-serving.
     private static BitmapSource? ApplyFilter(BitmapSource? source, ImageFilter filter) =>
-        source is null || filter == ImageFilter.Normal
+        source is null || filter == ImageFilter.None
             ? source
             : FilteredBitmapFactory.Apply(source, filter);
 

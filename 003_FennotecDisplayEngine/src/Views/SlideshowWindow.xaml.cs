@@ -1040,11 +1040,11 @@ public partial class SlideshowWindow : Window
         base.OnInitialized(e);
         EnsureMotionSubscription();
         // Synchronize Fullscreen state if changed via shortcut
-        if (ViewModel != null)
+        DataContextChanged += (_, _) =>
         {
-            // This handler is attached only if a view model is present at initialization, and it
-            // keeps the window state in step with IsFullScreen changes made elsewhere.
-            ViewModel.PropertyChanged += (s, args) =>
+            // The view model arrives after InitializeComponent, so this handler is attached when it
+            // is set, and it keeps the window state in step with IsFullScreen changes made elsewhere.
+            if (ViewModel != null) ViewModel.PropertyChanged += (s, args) =>
             {
                 if (args.PropertyName == nameof(SlideshowViewModel.IsFullScreen))
                 {
@@ -1069,7 +1069,7 @@ public partial class SlideshowWindow : Window
                     }
                 }
             };
-        }
+        };
 
         NoteCursorActivity();
     }
