@@ -20,7 +20,7 @@ public sealed class LicensedEntitlementProvider : IEntitlementProvider
     /// <summary>
     /// NotNeeded without a prompt, so no modal is ever shown and owner is never used.
     /// </summary>
-    public PremiumPreviewResult RequestPremiumPreview(PremiumFeature feature, Window? owner) => PremiumPreviewResult.NotNeeded;
+    public PremiumPreviewResult RequestPremiumPreview(PremiumFeature feature, Window? owner) => PremiumPreviewResult.Proceed;
 
     public double PremiumPreviewSecondsToday { get; set; }
 

@@ -53,8 +53,8 @@ public static class PresetMapper
     /// anything else plays in random order.</summary>
     public static SortMode SortModeFor(PhotoOrder order) => order switch
     {
-        PhotoOrder.Chronological => SortMode.ChronologicallyOldestFirst,
-        PhotoOrder.ByName => SortMode.ByNameAscending,
+        PhotoOrder.Chronological => SortMode.CreationDate,
+        PhotoOrder.ByName => SortMode.Sequential,
         _ => SortMode.Random,
     };
 
@@ -96,7 +96,7 @@ public static class PresetMapper
         // persists only its own block.
         var global = SlideshowGlobalSettings.Load();
         // Every screen is controlled as one, whatever UseEveryScreen says.
-        global.ControlScope = ControlScope.AllScreens;
+        global.ControlScope = ControlScope.All;
         global.DuplicateAvoidance = plan.PreventSamePhotoOnTwoScreens;
         global.HasShownMultiMonitorTip = true; // never a dialog on a venue machine
         global.Save();

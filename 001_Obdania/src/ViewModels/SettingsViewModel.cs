@@ -200,20 +200,20 @@ public partial class SettingsViewModel : ObservableObject
 
     public bool IsRandomMotion
     {
-        get => Transition == TransitionStyle.RandomMotion;
-        set { if (value) Transition = TransitionStyle.RandomMotion; }
+        get => Transition == TransitionStyle.Random;
+        set { if (value) Transition = TransitionStyle.Random; }
     }
 
     public bool IsCut
     {
-        get => Transition == TransitionStyle.Cut;
-        set { if (value) Transition = TransitionStyle.Cut; }
+        get => Transition == TransitionStyle.None;
+        set { if (value) Transition = TransitionStyle.None; }
     }
 
     /// <summary>Cut has no handover to time, and Ken Burns drifts for the whole
     /// photo regardless, so the slider is only meaningful for the other
     /// styles.</summary>
-    public bool TransitionLengthApplies => Transition != TransitionStyle.Cut && Transition != TransitionStyle.KenBurns;
+    public bool TransitionLengthApplies => Transition != TransitionStyle.None && Transition != TransitionStyle.KenBurns;
 
     /// <summary>The slider's own range: zero is an instant swap, two seconds
     /// the longest handover. <see cref="TransitionSeconds"/> itself stays the

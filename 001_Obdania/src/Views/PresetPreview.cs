@@ -117,11 +117,11 @@ public sealed class PresetPreview : UserControl
             images.AddRange(Thumbnails);
         }
 
-        if (preset.Mode == SlideshowDisplayMode.SingleImage)
+        if (preset.Mode == SlideshowDisplayMode.Standard)
         {
             DrawSingle(images);
         }
-        else if (preset.Layout == CollageLayout.Freeform)
+        else if (preset.Layout == CollageLayout.Scatter)
         {
             DrawScatter(images);
         }

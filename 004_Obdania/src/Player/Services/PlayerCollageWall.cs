@@ -41,13 +41,13 @@ public sealed class PlayerCollageWall
         settings.AlwaysStartFullScreen = true;
         settings.ShowProgress = false;
         settings.ShowTimer = false;
-        settings.DefaultSortMode = SortMode.FileName;
+        settings.DefaultSortMode = SortMode.Sequential;
         settings.IncludeVideos = false; // the wall shows stills only
         settings.Save();
 
         var global = SlideshowGlobalSettings.Load();
         // With this scope, one pause or step from the strip reaches every wall window at once.
-        global.ControlScope = ControlScope.AllSlideshows; // wall keys reach every window
+        global.ControlScope = ControlScope.All; // wall keys reach every window
         global.HasShownMultiMonitorTip = true;
         global.Save();
 
@@ -64,7 +64,7 @@ public sealed class PlayerCollageWall
             {
                 Images = items.ToList(),
                 AllFolderImages = items.ToList(),
-                OverrideSortMode = SortMode.FileName,
+                OverrideSortMode = SortMode.Sequential,
             };
             var id = _manager.CreateSlideshow(options, screen, true);
             // An empty Guid means no slideshow was created for that screen; the loop skips it and
@@ -82,9 +82,9 @@ public sealed class PlayerCollageWall
     public void TogglePause() => _manager.ScopedTogglePlayPause();
 
     /// <summary>The display's next/previous — the operator's arrows on the strip.</summary>
-    public void Next() => _manager.ScopedCollageStep(CollageWallStep.Next);
+    public void Next() => _manager.ScopedCollageStep(CollageWallStep.Forward);
 
-    public void Previous() => _manager.ScopedCollageStep(CollageWallStep.Previous);
+    public void Previous() => _manager.ScopedCollageStep(CollageWallStep.Back);
 
     public void Stop()
     {
@@ -109,8 +109,8 @@ public sealed class PlayerCollageWall
             : 8;
         return style switch
         {
-            PlayerStyle.PhotoWall => new CollagePlan(CollageLayout.PhotoWall, seconds, CycleTiles: true),
-            PlayerStyle.MemoryTable => new CollagePlan(CollageLayout.MemoryTable, seconds, CycleTiles: false),
+            PlayerStyle.PhotoWall => new CollagePlan(CollageLayout.Flow, seconds, CycleTiles: true),
+            PlayerStyle.MemoryTable => new CollagePlan(CollageLayout.Scatter, seconds, CycleTiles: false),
             _ => null,
         };
     }

@@ -34,7 +34,7 @@ namespace Obdania.Player.Services
     {
         public bool IsPro => true;
         public PremiumPreviewResult RequestPremiumPreview(PremiumFeature feature, Window? owner)
-            => PremiumPreviewResult.AlreadyPro;
+            => PremiumPreviewResult.Proceed;
         public double PremiumPreviewSecondsToday { get; set; }
         /// <summary>
         /// int.MaxValue means the engine's daily limit is never reached.

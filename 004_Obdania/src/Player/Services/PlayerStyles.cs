@@ -70,9 +70,9 @@ namespace Obdania.Player.Services
         /// </summary>
         public static PlayerStyle From(SlideshowDisplayMode mode, CollageLayout layout)
         {
-            if (mode == SlideshowDisplayMode.Slideshow) return PlayerStyle.Classic;
+            if (mode == SlideshowDisplayMode.Standard) return PlayerStyle.Classic;
             // Any collage layout other than MemoryTable falls back to PhotoWall.
-            return layout == CollageLayout.MemoryTable
+            return layout == CollageLayout.Scatter
                 ? PlayerStyle.MemoryTable
                 : PlayerStyle.PhotoWall;
         }
