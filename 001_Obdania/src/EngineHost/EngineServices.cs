@@ -18,7 +18,7 @@ public sealed class LicensedEntitlementProvider : IEntitlementProvider
     public bool IsPro => true;
 
     /// <summary>
-    /// NotNeeded without a prompt, so no modal is ever shown and owner is never used.
+    /// Proceed without a prompt, so no modal is ever shown and owner is never used.
     /// </summary>
     public PremiumPreviewResult RequestPremiumPreview(PremiumFeature feature, Window? owner) => PremiumPreviewResult.Proceed;
 

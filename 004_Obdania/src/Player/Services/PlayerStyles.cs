@@ -71,7 +71,7 @@ namespace Obdania.Player.Services
         public static PlayerStyle From(SlideshowDisplayMode mode, CollageLayout layout)
         {
             if (mode == SlideshowDisplayMode.Standard) return PlayerStyle.Classic;
-            // Any collage layout other than MemoryTable falls back to PhotoWall.
+            // Any collage layout other than Scatter falls back to PhotoWall.
             return layout == CollageLayout.Scatter
                 ? PlayerStyle.MemoryTable
                 : PlayerStyle.PhotoWall;
