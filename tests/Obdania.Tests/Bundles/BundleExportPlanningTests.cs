@@ -1,4 +1,5 @@
 using Fennotec.DisplayEngine.Bundles;
+using Obdania.Services.Bundles;
 
 namespace Obdania.Tests.Bundles;
 
@@ -68,12 +69,12 @@ public class BundleExportPlanningTests : IDisposable
     }
 
     [Theory]
-    [InlineData("blank destination", BundleWriteErrorCode.DestinationUnwritable)]
-    [InlineData("no player payload", BundleWriteErrorCode.PlayerPayloadMissing)]
-    [InlineData("player too old", BundleWriteErrorCode.PlayerTooOldForBundle)]
-    [InlineData("no supported media", BundleWriteErrorCode.NoSourceMedia)]
-    [InlineData("cancelled", BundleWriteErrorCode.Cancelled)]
-    public void WriteRefusesBeforeTheFirstItemAndLeavesNothingBehind(string situation, BundleWriteErrorCode expected)
+    [InlineData("blank destination", BundleWriteErrorCode.DestinationUnwritable, "Couldn't write to that folder. Choose another destination and try again.")]
+    [InlineData("no player payload", BundleWriteErrorCode.PlayerPayloadMissing, "The built-in player is missing from this installation, so the slideshow couldn't be exported.")]
+    [InlineData("player too old", BundleWriteErrorCode.PlayerTooOldForBundle, "The built-in player in this installation is too old to play this slideshow.")]
+    [InlineData("no supported media", BundleWriteErrorCode.NoSourceMedia, "There are no photos to export yet. Choose a folder with photos in it.")]
+    [InlineData("cancelled", BundleWriteErrorCode.Cancelled, "Export cancelled. Nothing was left behind.")]
+    public void WriteRefusesBeforeTheFirstItemLeavesNothingBehindAndTheShellSaysWhy(string situation, BundleWriteErrorCode expected, string wording)
     {
         _temp.Write("photos/a.jpg", 100);
         _temp.Write("payload/Play Slideshow.exe", 200);
@@ -92,6 +93,7 @@ public class BundleExportPlanningTests : IDisposable
         Assert.False(result.Succeeded);
         Assert.Equal(expected, result.ErrorCode);
         Assert.Empty(Directory.EnumerateFileSystemEntries(_temp.PathOf("stick")));
+        Assert.Equal(wording, ObdaniaBundleExport.DescribeFailure(result));
     }
 
     [Theory]

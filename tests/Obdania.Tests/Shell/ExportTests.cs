@@ -100,31 +100,6 @@ public sealed class ExportTests : IDisposable
         Assert.Null(ObdaniaBundleExport.DescribeDestination(_temp.PathOf("empty"), "Service"));
     }
 
-    [Theory]
-    [InlineData("blank destination", "Couldn't write to that folder. Choose another destination and try again.")]
-    [InlineData("no player payload", "The built-in player is missing from this installation, so the slideshow couldn't be exported.")]
-    [InlineData("player too old", "The built-in player in this installation is too old to play this slideshow.")]
-    [InlineData("no supported media", "There are no photos to export yet. Choose a folder with photos in it.")]
-    [InlineData("cancelled", "Export cancelled. Nothing was left behind.")]
-    public void EachWriteFailureIsDescribedInThePlainVoice(string situation, string expected)
-    {
-        _temp.Write("photos/a.jpg", 100);
-        _temp.Write("payload/Play Slideshow.exe", 200);
-        Directory.CreateDirectory(_temp.PathOf("stick"));
-        var request = new BundleWriteRequest
-        {
-            DestinationDirectory = situation == "blank destination" ? "" : _temp.PathOf("stick"),
-            Flavor = BundleFlavor.WithPlayer,
-            PlayerPayloadDirectory = situation == "no player payload" ? null : _temp.PathOf("payload"),
-            PlayerReaderCapabilityVersion = situation == "player too old" ? 0 : 1,
-        };
-        request.SourceFiles.Add(_temp.PathOf(situation == "no supported media" ? "payload/Play Slideshow.exe" : "photos/a.jpg"));
-
-        var result = BundleWriter.Write(request, null, new CancellationToken(situation == "cancelled"));
-
-        Assert.Equal(expected, ObdaniaBundleExport.DescribeFailure(result));
-    }
-
     [Fact]
     public void TheExportCarriesTheChosenOrderAndPaceAndOnlyAShuffleHasASeed()
     {
