@@ -65,6 +65,7 @@ public partial class App : Application
         // see its branding.
         HoldingBrandingSource.Provider = () =>
             PlayerBranding.HoldingFor(_openedBundle?.Branding, BrandProfile.Current.Name);
+        HoldingBrandingSource.LogFailure = message => App.Log("Holding", new InvalidOperationException(message));
     }
 
     protected override void OnStartup(StartupEventArgs e)

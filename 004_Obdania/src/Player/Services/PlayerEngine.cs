@@ -352,8 +352,9 @@ namespace Obdania.Player.Services
             // client was built to refuse, so Closed is observed rather than assumed
             // not to happen.
             _watch.Watch(window);
-            // A video ending moves on at once instead of waiting out its watchdog hold.
-            window.MediaEnded += Advance;
+            // A video ending moves on at once instead of waiting out its watchdog hold. Every
+            // screen plays the same video, so only the first window's end moves the wall.
+            if (_windows.Count == 0) window.MediaEnded += Advance;
             window.MediaFailed += OnVideoFailed;
         }
 
