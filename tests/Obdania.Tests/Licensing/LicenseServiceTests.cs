@@ -90,6 +90,7 @@ public sealed class LicenseServiceTests : IDisposable
 
         Assert.Equal(new LicenseCheckResult(LicenseCheckOutcome.Failed, EntitlementState.Trial), result);
         Assert.Null(Store().LoadTrial());
+        Assert.Equal(SettingsViewModel.Wording.LicenceCouldNotReach, SettingsViewModel.Wording.ForLicenceCheck(result));
     }
 
     [Fact]
