@@ -363,7 +363,8 @@ public partial class BrandingViewModel : ObservableObject
             // OnLoad reads the file in full during EndInit, so the file is not held open after
             // loading and a decode error is raised here, inside the try.
             image.CacheOption = BitmapCacheOption.OnLoad;
-            image.CreateOptions = BitmapCreateOptions.IgnoreColorProfile;
+            // IgnoreImageCache reads a logo replaced at the same path again, not the cached earlier one.
+            image.CreateOptions = BitmapCreateOptions.IgnoreColorProfile | BitmapCreateOptions.IgnoreImageCache;
             image.EndInit();
             // Freezing makes the bitmap read-only so it can be shared across threads.
             image.Freeze();

@@ -62,16 +62,20 @@ public static class BundleSizeEstimator
         var sources = BundleWriter.CollectSources(request);
         return Estimate(sources,
             includeOriginals: request.IncludeOriginals ?? request.Flavor == BundleFlavor.WithPlayer,
-            playerPayloadDirectory: request.Flavor == BundleFlavor.WithPlayer ? request.PlayerPayloadDirectory : null);
+            playerPayloadDirectory: request.Flavor == BundleFlavor.WithPlayer ? request.PlayerPayloadDirectory : null,
+            playerEntryFileName: request.PlayerEntryFileName);
     }
 
     /// <summary>
     /// Estimates from an explicit source list. Files that do not exist contribute nothing.
+    /// <paramref name="playerEntryFileName"/> is the payload's launcher, which the writer copies
+    /// again to the bundle root (the write request's default).
     /// </summary>
     public static BundleSizeEstimate Estimate(
         IReadOnlyList<string> sourceFiles,
         bool includeOriginals,
-        string? playerPayloadDirectory = null)
+        string? playerPayloadDirectory = null,
+        string playerEntryFileName = "Play Slideshow.exe")
     {
         var estimate = new BundleSizeEstimate { IncludesOriginals = includeOriginals };
 
@@ -116,7 +120,10 @@ public static class BundleSizeEstimator
         }
 
         if (!string.IsNullOrWhiteSpace(playerPayloadDirectory) && Directory.Exists(playerPayloadDirectory))
-            estimate.PlayerBytes = DirectoryBytes(playerPayloadDirectory);
+        {
+            var rootEntry = new FileInfo(Path.Combine(playerPayloadDirectory, playerEntryFileName));
+            estimate.PlayerBytes = DirectoryBytes(playerPayloadDirectory) + (rootEntry.Exists ? rootEntry.Length : 0);
+        }
 
         return estimate;
     }

@@ -50,7 +50,8 @@ internal static class BrandOverlayImageCache
                     // OnLoad reads the whole file during EndInit, so the file is not held open and
                     // decode errors surface here inside the try.
                     bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                    bitmap.CreateOptions = BitmapCreateOptions.IgnoreColorProfile;
+                    // IgnoreImageCache reads a logo replaced at the same path again after Reset.
+                    bitmap.CreateOptions = BitmapCreateOptions.IgnoreColorProfile | BitmapCreateOptions.IgnoreImageCache;
                     bitmap.UriSource = new Uri(imagePath, UriKind.Absolute);
                     bitmap.EndInit();
                     // Freezing lets the shared bitmap be read from any thread that reuses this

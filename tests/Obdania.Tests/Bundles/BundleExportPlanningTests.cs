@@ -31,7 +31,10 @@ public class BundleExportPlanningTests : IDisposable
         Assert.Equal(1, estimate.VideoCount);
         Assert.Equal(1000, estimate.VideoBytes);
         Assert.Equal(1150, estimate.OriginalBytes);
-        Assert.Equal(300, estimate.PlayerBytes);
+        // The payload folder, plus its launcher that the writer copies again to the bundle root;
+        // the shell's estimate (a list and the payload folder) counts it the same way.
+        Assert.Equal(500, estimate.PlayerBytes);
+        Assert.Equal(500, BundleSizeEstimator.Estimate(Array.Empty<string>(), true, _temp.PathOf("payload")).PlayerBytes);
         Assert.Equal(3 * 276_000, estimate.DerivativeBytes);
     }
 
