@@ -8,6 +8,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Fennotec.DisplayEngine.Abstractions;
 using Fennotec.DisplayEngine.Models;
+using Fennotec.DisplayEngine.Services;
 using Fennotec.DisplayEngine.ViewModels;
 
 namespace Fennotec.DisplayEngine.Controls
@@ -62,7 +63,11 @@ namespace Fennotec.DisplayEngine.Controls
             {
                 if (_vm != null) _vm.PropertyChanged -= OnViewModelChanged;
                 _vm = DataContext as SlideshowViewModel;
-                if (_vm != null) _vm.PropertyChanged += OnViewModelChanged;
+                if (_vm != null)
+                {
+                    _vm.PropertyChanged += OnViewModelChanged;
+                    _vm.WallShows = item => _built && (_slots.Any(i => i.FilePath == item.FilePath) || _drops.Any(d => d.Item.FilePath == item.FilePath));
+                }
                 Refresh();
             };
             Loaded += (_, _) =>
@@ -301,15 +306,20 @@ namespace Fennotec.DisplayEngine.Controls
             foreach (var tile in _tiles.Where(t => t.Slot == slot)) Fill(tile.Image, item);
         }
 
-        /// <summary>The next pool photo not already on the wall; the pool's next one when all are.</summary>
+        /// <summary>
+        /// The next pool photo not already on the wall, and with duplicate avoidance on not shown by
+        /// another window while the pool has others; the pool's next one when all are.
+        /// </summary>
         private ImageItem NextFresh()
         {
             var pool = _vm!.Images;
-            for (var tries = 0; tries < pool.Count; tries++)
-            {
-                var item = pool[_cursor++ % pool.Count];
-                if (!_slots.Contains(item) && !_drops.Any(d => d.Item.Equals(item))) return item;
-            }
+            foreach (var shownElsewhereAllowed in new[] { false, true })
+                for (var tries = 0; tries < pool.Count; tries++)
+                {
+                    var item = pool[_cursor++ % pool.Count];
+                    if (!_slots.Contains(item) && !_drops.Any(d => d.Item.Equals(item))
+                        && (shownElsewhereAllowed || !SlideshowManager.Instance.IsShownElsewhere(_vm, item))) return item;
+                }
             return pool[_cursor++ % pool.Count];
         }
 
@@ -441,7 +451,8 @@ namespace Fennotec.DisplayEngine.Controls
             foreach (var drop in _drops)
             {
                 var (width, height) = CardSize(drop.Scale);
-                var tile = AddTile(-1, () => drop.Item, Stretch.UniformToFill, width - 24, height - 44);
+                // Only the dropped card fades in; the others keep showing their photo.
+                var tile = AddTile(-1, () => drop.Item, Stretch.UniformToFill, width - 24, height - 44, fade: drop.Equals(dropped));
                 var card = tile.Element;
                 card.Width = width;
                 card.Height = height;
@@ -506,7 +517,7 @@ namespace Fennotec.DisplayEngine.Controls
         // ---- Tiles ----
 
         /// <summary>A tile showing a photo: a click dives into standard mode on it, a right click opens its context menu.</summary>
-        private Tile AddTile(int slot, Func<ImageItem> item, Stretch stretch, double width, double height)
+        private Tile AddTile(int slot, Func<ImageItem> item, Stretch stretch, double width, double height, bool fade = true)
         {
             var image = new Image { Stretch = stretch, Width = width, Height = height, ClipToBounds = true };
             var element = new Border { Background = new SolidColorBrush(Color.FromRgb(0x22, 0x22, 0x22)), Child = image };
@@ -525,19 +536,19 @@ namespace Fennotec.DisplayEngine.Controls
             _stage.Children.Add(element);
             var tile = new Tile(slot, element, image);
             _tiles.Add(tile);
-            Fill(image, item());
+            Fill(image, item(), fade);
             return tile;
         }
 
-        /// <summary>Fades the photo into the tile once loaded, unless the tile was given another photo meanwhile.</summary>
-        private async void Fill(Image image, ImageItem item)
+        /// <summary>Fades the photo into the tile once loaded (or just shows it), unless the tile was given another photo meanwhile.</summary>
+        private async void Fill(Image image, ImageItem item, bool fade = true)
         {
             image.Tag = item;
             var version = _buildVersion;
             var bitmap = await BitmapAsync(item);
             if (version != _buildVersion || !ReferenceEquals(image.Tag, item)) return;
             image.Source = bitmap;
-            image.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromSeconds(0.6)));
+            if (fade) image.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromSeconds(0.6)));
         }
 
         private async Task<BitmapSource?> BitmapAsync(ImageItem item)

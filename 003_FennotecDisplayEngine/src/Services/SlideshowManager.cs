@@ -175,10 +175,9 @@ public partial class SlideshowManager : ObservableObject
 
     public void CycleImageFilter() => SetImageFilter(ImageFilterDefinition.Next(EngineServices.Settings.DisplayImageFilter));
 
-    /// <summary>Whether, with duplicate avoidance on, another window in standard mode shows this photo.</summary>
+    /// <summary>Whether, with duplicate avoidance on, another window shows this photo, on screen or on its wall.</summary>
     internal bool IsShownElsewhere(SlideshowViewModel vm, ImageItem item) =>
-        GlobalSettings.DuplicateAvoidance
-        && _slideshows.Any(s => s.ViewModel != vm && s.ViewModel.IsStandardMode && s.ViewModel.CurrentImage?.FilePath == item.FilePath);
+        GlobalSettings.DuplicateAvoidance && _slideshows.Any(s => s.ViewModel != vm && s.ViewModel.Shows(item));
 
     // Scoped commands: FocusedOnly acts on the given window (without one, on the active window);
     // All and Mirrored act on every slideshow, the mirror leader and its followers being all of them.

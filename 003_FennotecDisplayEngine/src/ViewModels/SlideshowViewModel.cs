@@ -91,6 +91,13 @@ public partial class SlideshowViewModel : ObservableObject
 
     public ImageItem? CurrentImage => _currentIndex < _images.Count ? _images[_currentIndex] : null;
 
+    /// <summary>Whether the window's collage wall shows a photo; set by the wall it hosts.</summary>
+    internal Func<ImageItem, bool>? WallShows { get; set; }
+
+    /// <summary>The photo on screen in standard mode, the wall's photos in collage mode.</summary>
+    internal bool Shows(ImageItem item) =>
+        IsCollageMode ? WallShows?.Invoke(item) == true : CurrentImage?.FilePath == item.FilePath;
+
     [ObservableProperty]
     private bool _isPaused;
 
@@ -183,7 +190,7 @@ public partial class SlideshowViewModel : ObservableObject
     {
         EngineServices.Settings.PropertyChanged += OnEngineSettingsChanged;
         if (ShowControls) ShowControlsTemporarily();
-        Show(_currentIndex, TransitionDirection.Forward);
+        Show(FreeFrom(_currentIndex), TransitionDirection.Forward);
     }
 
     /// <summary>Shows the controls, then hides them after <see cref="SlideshowSettings.ControlHideDelay"/> (at least 1 s).</summary>
@@ -288,10 +295,15 @@ public partial class SlideshowViewModel : ObservableObject
             next = 0;
         }
 
-        // With duplicate avoidance on, a photo another screen is showing is passed over.
-        for (var tries = 1; tries < _images.Count && SlideshowManager.Instance.IsShownElsewhere(this, _images[next]); tries++)
-            next = (next + 1) % _images.Count;
-        Show(next, TransitionDirection.Forward);
+        Show(FreeFrom(next), TransitionDirection.Forward);
+    }
+
+    /// <summary>With duplicate avoidance on, a photo another screen is showing is passed over.</summary>
+    private int FreeFrom(int index)
+    {
+        for (var tries = 1; tries < _images.Count && SlideshowManager.Instance.IsShownElsewhere(this, _images[index]); tries++)
+            index = (index + 1) % _images.Count;
+        return index;
     }
 
     /// <summary>The previous photo; in collage mode the wall steps back instead.</summary>
@@ -392,13 +404,9 @@ public partial class SlideshowViewModel : ObservableObject
         OnPropertyChanged(nameof(ImageInfoText));
     }
 
-    /// <summary>
-    /// Sequential follows the index each item was listed with (a folder scan's path order, a bundle's
-    /// resolved play order); the sort is stable, so items without one keep the order they came in.
-    /// </summary>
     private static List<ImageItem> Ordered(IEnumerable<ImageItem> items, SortMode mode) => mode switch
     {
-        SortMode.Sequential => items.OrderBy(i => i.OriginalIndex).ToList(),
+        SortMode.Sequential => items.OrderBy(i => i.FilePath, StringComparer.OrdinalIgnoreCase).ToList(),
         SortMode.CreationDate => items.OrderBy(i => i.Metadata?.DateTaken ?? File.GetCreationTime(i.FilePath)).ToList(),
         SortMode.ModifiedDate => items.OrderBy(i => File.GetLastWriteTime(i.FilePath)).ToList(),
         _ => items.OrderBy(_ => Random.Shared.Next()).ToList(),
