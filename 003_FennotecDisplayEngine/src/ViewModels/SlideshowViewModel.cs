@@ -404,9 +404,13 @@ public partial class SlideshowViewModel : ObservableObject
         OnPropertyChanged(nameof(ImageInfoText));
     }
 
+    /// <summary>
+    /// Sequential keeps the order the host listed (a scan's order, a bundle's play order); the sort is
+    /// stable, so items without an index keep the order they came in.
+    /// </summary>
     private static List<ImageItem> Ordered(IEnumerable<ImageItem> items, SortMode mode) => mode switch
     {
-        SortMode.Sequential => items.OrderBy(i => i.FilePath, StringComparer.OrdinalIgnoreCase).ToList(),
+        SortMode.Sequential => items.OrderBy(i => i.OriginalIndex).ToList(),
         SortMode.CreationDate => items.OrderBy(i => i.Metadata?.DateTaken ?? File.GetCreationTime(i.FilePath)).ToList(),
         SortMode.ModifiedDate => items.OrderBy(i => File.GetLastWriteTime(i.FilePath)).ToList(),
         _ => items.OrderBy(_ => Random.Shared.Next()).ToList(),

@@ -86,4 +86,16 @@ public class CollageRulesTests
     {
         Assert.Equal(columns, CollageSlideshowSettings.EffectiveFlowColumnCount(width, adjustment));
     }
+
+    [Fact]
+    public void SequentialKeepsTheHostsListedOrder()
+    {
+        var ordered = typeof(Fennotec.DisplayEngine.ViewModels.SlideshowViewModel)
+            .GetMethod("Ordered", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        List<ImageItem> Order(params ImageItem[] items) => (List<ImageItem>)ordered.Invoke(null, new object[] { items, SortMode.Sequential })!;
+
+        var listed = Order(new("m.jpg", originalIndex: 2), new("a.jpg", originalIndex: 1), new("z.jpg", originalIndex: 0));
+        Assert.Equal(new[] { "z.jpg", "a.jpg", "m.jpg" }, listed.Select(i => i.FilePath));
+        Assert.Equal(new[] { C, A, B }, Order(C, A, B));
+    }
 }
