@@ -227,8 +227,13 @@ public sealed class InMemorySettingsProvider : ISettingsProvider, INotifyPropert
     public void IncrementSlideshowImageView() => _slideshowImageViews++;
 
     /// <inheritdoc />
-    public bool ShouldShowKeyboardShortcutsTip() =>
-        !_hasSeenKeyboardShortcutsTip && _slideshowEntryCount == 1;
+    public bool ShouldShowKeyboardShortcutsTip()
+    {
+        if (_hasSeenKeyboardShortcutsTip || _slideshowEntryCount != 1) return false;
+        // Consumed here, so the tip is reported once.
+        _hasSeenKeyboardShortcutsTip = true;
+        return true;
+    }
 
     /// <inheritdoc />
     public bool HasSeenKeyboardShortcutsTip { get => _hasSeenKeyboardShortcutsTip; set => _hasSeenKeyboardShortcutsTip = value; }

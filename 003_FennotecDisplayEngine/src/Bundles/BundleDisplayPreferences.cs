@@ -24,15 +24,15 @@ public sealed class BundleDisplayPreferences
     public List<BundlePerScreenPreference> PreferredPerScreen { get; } = new();
 
     /// <summary>
-    /// Returns the first matching entry when ordinals repeat; null only when the list is empty.
+    /// Returns the first matching entry when ordinals repeat; null when no entry names this ordinal.
     /// </summary>
     public BundlePerScreenPreference? ForScreenOrdinal(int ordinal)
     {
         foreach (var preference in PreferredPerScreen)
             if (preference.ScreenOrdinal == ordinal) return preference;
 
-        // Falls back to the first entry when none matches the ordinal asked about.
-        return PreferredPerScreen.Count > 0 ? PreferredPerScreen[0] : null;
+        // Another screen's entry is not this screen's preference.
+        return null;
     }
 }
 

@@ -200,6 +200,9 @@ public static class BundleWriter
 
         var items = new List<BundleItem>(records.Count);
         var written = 0;
+        // Set while an earlier bundle stands aside in a staging folder for a re-export, so a
+        // failure puts it back.
+        string? replacedBundle = null, setAside = null;
 
         try
         {
@@ -357,20 +360,25 @@ public static class BundleWriter
             // The marker must go before the move. Otherwise the finished bundle would carry it,
             // and a later export could take the bundle for a leftover staging folder.
             File.Delete(Path.Combine(partialPath, ".bundle-staging")); // our own, never part of a bundle
-            // IsExistingBundle is checked again here, right before the delete. Only a folder whose
-            // bundle.json carries the format tag is ever deleted.
+            // IsExistingBundle is checked again here, right before the replace. Only a folder whose
+            // bundle.json carries the format tag is ever replaced.
             if (IsExistingBundle(finalPath))
             {
                 // RE-EXPORT: only a folder that already carries a bundle.json is replaced. A folder
                 // that is NOT a bundle never reaches this branch: ResolveBundleFolderName already
-                // walked past it to the next free name.
-                Directory.Delete(finalPath, recursive: true);
+                // walked past it to the next free name. The old bundle is moved aside into a marked
+                // staging folder, and deleted only once the new one stands under its name.
+                replacedBundle = finalPath;
+                setAside = ClaimStagingDirectory(request.DestinationDirectory, request.BundleFolderName);
+                Directory.Move(finalPath, Path.Combine(setAside, "replaced"));
                 result.ReplacedExistingBundle = true;
             }
 
-            // The final folder either does not exist or was just deleted, so the move does not
+            // The final folder either does not exist or was just moved aside, so the move does not
             // land inside an existing folder.
             Directory.Move(partialPath, finalPath);
+            if (setAside is not null)
+                SafeDelete(setAside);
 
             result.BundlePath = finalPath;
             result.ItemsWritten = items.Count;
@@ -378,9 +386,19 @@ public static class BundleWriter
         }
         catch (Exception ex)
         {
-            // Only the staging folder is removed — never the final destination, which is
-            // untouched until the move above.
+            // Only the staging folder is removed — never the final destination. A bundle moved
+            // aside for a re-export goes back under its name.
             SafeDelete(partialPath);
+            if (setAside is not null)
+            {
+                try
+                {
+                    if (!Directory.Exists(replacedBundle))
+                        Directory.Move(Path.Combine(setAside, "replaced"), replacedBundle!);
+                    SafeDelete(setAside);
+                }
+                catch (Exception) { }
+            }
             // A failure after staging keeps the reports gathered so far, so skipped and merged
             // items are still visible.
             return BundleWriteResult.Failed(BundleWriteErrorCode.WriteFailed, ex.Message, reports);
@@ -421,8 +439,9 @@ public static class BundleWriter
         {
             if (!Directory.Exists(folder))
                 continue;
-            // Recursive, in a stable order.
-            var files = Directory.GetFiles(folder, "*", SearchOption.AllDirectories);
+            // Recursive, in a stable order; a subfolder that cannot be read is passed over.
+            var files = Directory.GetFiles(folder, "*",
+                new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0 });
             // The sort makes the export order the same from run to run, whatever order the file
             // system lists files in.
             Array.Sort(files, StringComparer.OrdinalIgnoreCase);
@@ -658,8 +677,16 @@ public static class BundleWriter
             wroteAny = true;
         }
 
-        // A poster needs both tiers.
-        return wroteAny && assets.ContainsKey("tile") && assets.ContainsKey("full");
+        // A poster needs both tiers. A lone tier is taken back out of the bundle and its counts.
+        if (wroteAny && assets.ContainsKey("tile") && assets.ContainsKey("full"))
+            return true;
+        foreach (var lone in assets.Values)
+        {
+            File.Delete(Path.Combine(partialPath, lone.Path!.Replace('/', Path.DirectorySeparatorChar)));
+            result.AssetFilesWritten--;
+            result.AssetBytesWritten -= lone.Bytes ?? 0;
+        }
+        return false;
     }
 
     /// <summary>

@@ -399,6 +399,7 @@ public class SlideshowSettings : INotifyPropertyChanged
         TransitionDuration = TransitionSpeeds.Seconds(TransitionSpeed.Normal);
         AutoAdvance = true;
         LoopSlideshow = true;
+        ReshuffleOnLoop = false;
         BackgroundColor = "black";
         ImageScaling = ImageScalingMode.FitToScreen;
         ImageSource = SlideshowImageSource.EntireFolder;

@@ -152,8 +152,9 @@ public readonly struct TransitionMotion : IEquatable<TransitionMotion>
         if (Style != TransitionStyle.Flip)
             return 0;
 
-        // 90 degrees into the flip the photo is edge-on to the viewer.
-        return incoming ? 90 * (1 - Progress) : -90 * Progress;
+        // Each photo turns through 90 degrees in its half, so at the midpoint, where the faces
+        // swap, both are edge-on to the viewer.
+        return incoming ? 180 * (1 - Progress) : -180 * Progress;
     }
 
     /// <summary>

@@ -88,6 +88,8 @@ namespace Fennotec.DisplayEngine.Services
         {
             try
             {
+                // The player runs on its own; each started Process is disposed at once, so its
+                // handle is not held.
                 // An empty executable path is treated like the system default, so a player with no
                 // path still opens through the shell association.
                 if (player.Id == "system_default" || string.IsNullOrEmpty(player.ExecutablePath))
@@ -96,7 +98,7 @@ namespace Fennotec.DisplayEngine.Services
                     {
                         FileName = videoPath,
                         UseShellExecute = true
-                    });
+                    })?.Dispose();
                 }
                 else if (File.Exists(player.ExecutablePath))
                 {
@@ -105,7 +107,7 @@ namespace Fennotec.DisplayEngine.Services
                         FileName = player.ExecutablePath,
                         Arguments = $"\"{videoPath}\"",
                         UseShellExecute = false
-                    });
+                    })?.Dispose();
                 }
                 else
                 {
@@ -114,7 +116,7 @@ namespace Fennotec.DisplayEngine.Services
                     {
                         FileName = videoPath,
                         UseShellExecute = true
-                    });
+                    })?.Dispose();
                 }
             }
             catch (Exception)

@@ -76,7 +76,9 @@ public static class HeicDecoder
 
     private static BitmapSource ConvertToBitmapSource(MagickImage image)
     {
-        // Get pixel data in BGRA format (same as our WPF native BitmapSource usage)
+        // Get pixel data in BGRA format (same as our WPF native BitmapSource usage), one byte a
+        // sample, as Bgra32 reads it, even from a 16-bit source.
+        image.Depth = 8;
         byte[] pixelData = image.ToByteArray(MagickFormat.Bgra);
 
         var width = (int)image.Width;

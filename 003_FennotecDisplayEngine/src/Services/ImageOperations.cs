@@ -118,9 +118,9 @@ public static class ImageOperations
                     "Failed to copy image: the file no longer exists."));
             }
 
-            // The bitmap is built without OnLoad caching, and any decode failure is caught below
-            // and reported as OperationFailed.
-            Clipboard.SetImage((BitmapSource)new BitmapImage(new Uri(imageItem.FilePath)));
+            // OnLoad reads the file in full, so it is not held open afterwards; any decode failure
+            // is caught below and reported as OperationFailed.
+            Clipboard.SetImage(BitmapFrame.Create(new Uri(imageItem.FilePath), BitmapCreateOptions.None, BitmapCacheOption.OnLoad));
             return ImageOperationResult.Ok();
         }
         catch (Exception ex)

@@ -187,16 +187,17 @@ public partial class TagManager : ObservableObject
 
         {
 
-            // Write failures are ignored here, unlike SaveTags, which shows a message box.
             var json = JsonSerializer.Serialize(ImageTags.ToList(), new JsonSerializerOptions { WriteIndented = true });
 
             File.WriteAllText(_imageTagsFile, json);
 
         }
 
-        catch (Exception)
+        catch (Exception ex)
 
         {
+
+            System.Windows.MessageBox.Show($"Failed to save image tags: {ex.Message}", "Save Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
 
         }
 
@@ -475,6 +476,18 @@ public partial class TagManager : ObservableObject
 
 
 
+            // Both sections are read before anything is cleared, so a section that fails to read
+            // leaves the existing tags as they were.
+            List<Tag>? importedTags = root.TryGetProperty("Tags", out var tagsElement)
+                ? JsonSerializer.Deserialize<List<Tag>>(tagsElement.GetRawText()) ?? new()
+                : null;
+
+            List<ImageTag>? importedImageTags = root.TryGetProperty("ImageTags", out var imageTagsElement)
+                ? JsonSerializer.Deserialize<List<ImageTag>>(imageTagsElement.GetRawText()) ?? new()
+                : null;
+
+
+
             // Clear existing data if not merging
 
             if (!merge)
@@ -491,11 +504,9 @@ public partial class TagManager : ObservableObject
 
             // Import tags
 
-            if (root.TryGetProperty("Tags", out var tagsElement))
+            if (importedTags is not null)
 
             {
-
-                var importedTags = JsonSerializer.Deserialize<List<Tag>>(tagsElement.GetRawText()) ?? new();
 
                 foreach (var tag in importedTags)
 
@@ -519,11 +530,9 @@ public partial class TagManager : ObservableObject
 
             // Import image tags
 
-            if (root.TryGetProperty("ImageTags", out var imageTagsElement))
+            if (importedImageTags is not null)
 
             {
-
-                var importedImageTags = JsonSerializer.Deserialize<List<ImageTag>>(imageTagsElement.GetRawText()) ?? new();
 
                 foreach (var imageTag in importedImageTags)
 

@@ -23,6 +23,8 @@ public class ThumbnailCache
     private int _thumbnailsInProgress;
     private int _thumbnailsCompleted;
     private int _totalThumbnailsToGenerate;
+    // Set when a batch ended with loads still running; the last of them completes its progress.
+    private bool _completeWhenIdle;
 
     public async Task<BitmapSource> GetThumbnailAsync(ImageItem item, double requestedSize)
     {
@@ -122,7 +124,11 @@ public class ThumbnailCache
         finally
         {
             _loadingSemaphore.Release();
-            Interlocked.Decrement(ref _thumbnailsInProgress);
+            if (Interlocked.Decrement(ref _thumbnailsInProgress) == 0 && _completeWhenIdle)
+            {
+                _completeWhenIdle = false;
+                TaskbarProgressService.Instance.Complete();
+            }
         }
     }
 
@@ -226,11 +232,14 @@ public class ThumbnailCache
     {
         _totalThumbnailsToGenerate = 0;
         
-        // When loads are still running, the taskbar is left as it is; nothing in this class
-        // completes it later.
+        // When loads are still running, the last of them completes the taskbar progress.
         if (_thumbnailsInProgress == 0)
         {
             TaskbarProgressService.Instance.Complete();
+        }
+        else
+        {
+            _completeWhenIdle = true;
         }
     }
 

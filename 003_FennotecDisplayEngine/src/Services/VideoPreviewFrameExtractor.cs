@@ -640,14 +640,14 @@ public sealed class VideoPreviewFrameExtractor
                 }
 
                 const uint MF_SOURCE_READERF_ENDOFSTREAM = 0x0000_0002;
-                const uint MF_SOURCE_READERF_NEWSTREAM = 0x0000_0010;
+                const uint MF_SOURCE_READERF_CURRENTMEDIATYPECHANGED = 0x0000_0020;
                 if ((streamFlags & MF_SOURCE_READERF_ENDOFSTREAM) != 0)
                 {
                     return null;
                 }
-                if ((streamFlags & MF_SOURCE_READERF_NEWSTREAM) != 0)
+                if ((streamFlags & MF_SOURCE_READERF_CURRENTMEDIATYPECHANGED) != 0)
                 {
-                    // New media type — re-acquire to capture frame-size changes.
+                    // The decoded output type changed — re-acquire to capture frame-size changes.
                     if (desiredType is not null)
                     {
                         Marshal.ReleaseComObject(desiredType);

@@ -237,8 +237,10 @@ public partial class SlideshowWindow : Window
             // Same context menu a standard-mode photo gets.
             CollageHost.BuildTileContextMenu = item =>
                 IsUnattended ? null : EngineServices.Shell.CreateImageContextMenu(item, ViewModel);
-            // Keep the tile pool synced with images removed from the pool.
-            vm.ImageRemovedFromPool += item => CollageHost.RemoveImageFromWall(item);
+            // Keep the tile pool synced with images removed from the pool, until this window closes.
+            Action<ImageItem> removeFromWall = item => CollageHost.RemoveImageFromWall(item);
+            vm.ImageRemovedFromPool += removeFromWall;
+            Closed += (_, _) => steppedViewModel.ImageRemovedFromPool -= removeFromWall;
         }
 
         UpdateCycleToggleVisual();
@@ -552,6 +554,7 @@ public partial class SlideshowWindow : Window
         switch (action)
         {
             case SlideshowAction.Exit:
+                vm.MarkUserInitiatedStop();
                 Close();
                 break;
             case SlideshowAction.StartStop:

@@ -99,6 +99,7 @@ public class BundleReaderTests : IDisposable
         Assert.Equal(CollageLayout.Scatter, bundle.Playback.CollageLayout);
         Assert.Equal(7, bundle.Playback.IntervalSeconds);
         Assert.Equal(SlideshowDisplayMode.Collage, bundle.Display.ForScreenOrdinal(2)!.PreferredMode);
+        Assert.Null(bundle.Display.ForScreenOrdinal(3));
 
         Assert.Equal("St Mary's", bundle.Branding.DisplayName);
         Assert.True(bundle.Branding.Holding);

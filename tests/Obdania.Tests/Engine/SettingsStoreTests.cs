@@ -83,4 +83,18 @@ public sealed class SettingsStoreTests : IDisposable
         Assert.Equal(BrandOverlaySettings.MinOpacity, overlay.Opacity);
         Assert.Equal(OverlayCorner.BottomRight, overlay.Corner);
     }
+
+    [Fact]
+    public void ATagImportWithASectionThatCannotBeReadKeepsTheTagsThereWere()
+    {
+        Directory.CreateDirectory(_folder);
+        File.WriteAllText(EngineServices.RoamingAppDataPath("tags.json"), """[{ "Name": "Choir" }]""");
+        var import = Path.Combine(_folder, "import.json");
+        File.WriteAllText(import, """{ "Tags": [{ "Name": "Youth" }], "ImageTags": 5 }""");
+
+        var tags = Fennotec.DisplayEngine.Services.TagManager.Instance;
+
+        Assert.Throws<Exception>(() => tags.ImportTags(import));
+        Assert.Equal("Choir", Assert.Single(tags.Tags).Name);
+    }
 }

@@ -24,7 +24,8 @@ public class TransitionTests
 
         Assert.Equal((0.0, 1.0), (before.Opacity(true), before.Opacity(false)));
         Assert.Equal((1.0, 0.0), (at.Opacity(true), at.Opacity(false)));
-        Assert.Equal((45.0, -45.0), (at.RotationDegrees(true), at.RotationDegrees(false)));
+        // Both faces are edge-on where they swap.
+        Assert.Equal((90.0, -90.0), (at.RotationDegrees(true), at.RotationDegrees(false)));
     }
 
     [Fact]
