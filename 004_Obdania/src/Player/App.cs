@@ -327,8 +327,8 @@ public partial class App : Application
                 "ObdaniaPlayer",
                 "errors.log");
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            // Local time in universal sortable format, one entry per line appended.
-            File.AppendAllText(path, $"{DateTime.Now:u} [{source}] {exception}{Environment.NewLine}");
+            // UTC in universal sortable format, whose Z marks UTC, one entry per line appended.
+            File.AppendAllText(path, $"{DateTime.UtcNow:u} [{source}] {exception}{Environment.NewLine}");
         }
         catch
         {

@@ -129,6 +129,8 @@ namespace Obdania.Player.Services
                 // The wall a teacher asked for must be the window they see.
                 ForegroundActivation.Bring(_windows.FirstOrDefault());
                 ShowCurrent();
+                // ShowCurrent starts a video on every new window, so a held state pauses them again.
+                if (_paused) foreach (var w in _windows) w.PauseVideo();
                 return;
             }
 
@@ -353,8 +355,10 @@ namespace Obdania.Player.Services
             // not to happen.
             _watch.Watch(window);
             // A video ending moves on at once instead of waiting out its watchdog hold. Every
-            // screen plays the same video, so only the first window's end moves the wall.
-            if (_windows.Count == 0) window.MediaEnded += Advance;
+            // screen plays the same video, so only the first window's end or failure moves the
+            // wall; another window's report, arriving later, would land on the next item.
+            if (_windows.Count != 0) return;
+            window.MediaEnded += Advance;
             window.MediaFailed += OnVideoFailed;
         }
 
@@ -382,8 +386,8 @@ namespace Obdania.Player.Services
 
         private void OnVideoFailed()
         {
-            // Every screen shows the same video, so each window may report the same failure; only
-            // the first is handled.
+            // Only the first window reports a failure (see Wire); the guard keeps a report raised
+            // while this one is handled from acting on it twice.
             if (_pendingVideoFailure) return;
             _pendingVideoFailure = true;
             try
