@@ -16,11 +16,10 @@ public static class ErrorLog
     public static void UseSink(Action<string>? sink) => _sink = sink;
 
     /// <summary>
-    /// The u format gives a sortable universal-style stamp, e.g. "2000-01-02 03:04:05Z", although
-    /// it is built from local time.
+    /// The u format gives a sortable universal stamp from UTC, e.g. "2000-01-02 03:04:05Z".
     /// </summary>
     public static void Write(string source, Exception exception) =>
-        WriteLine($"{DateTime.Now:u} [{source}] {exception}");
+        WriteLine($"{DateTime.UtcNow:u} [{source}] {exception}");
 
     public static void WriteLine(string line)
     {

@@ -76,7 +76,7 @@ public static class LibraryScanner
             {
                 // A vanished, unmounted, or ACL-denied folder has no contents to contribute — but
                 // skipping it silently is what made a removed folder look like an empty library.
-                ErrorLog.WriteLine($"{DateTime.Now:u} [Scan] Cannot read {folder}: {exception.Message}");
+                ErrorLog.WriteLine($"{DateTime.UtcNow:u} [Scan] Cannot read {folder}: {exception.Message}");
                 missing.Add(folder);
                 continue;
             }
@@ -96,7 +96,7 @@ public static class LibraryScanner
                 }
                 catch (Exception exception)
                 {
-                    ErrorLog.WriteLine($"{DateTime.Now:u} [Scan] Stopped reading {folder}: {exception.Message}");
+                    ErrorLog.WriteLine($"{DateTime.UtcNow:u} [Scan] Stopped reading {folder}: {exception.Message}");
                     // A failure mid-enumeration ends this root but keeps every file already
                     // collected; the folder is not added to missing.
                     break;

@@ -152,7 +152,14 @@ public partial class ExportBundleViewModel : ObservableObject
         }
         catch (Exception ex)
         {
+            // A newer refresh owns the text; otherwise the earlier folder's assessment and notices
+            // no longer describe the chosen one and are dropped.
+            if (!ReferenceEquals(_estimateCts, cts))
+                return;
+            _assessment = null;
+            HasNotice = NoticeBlocked = HasReplaceNotice = false;
             SizeText = "Couldn't read the library: " + ex.Message;
+            RefreshCanExport();
             return;
         }
 

@@ -519,7 +519,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
     // refreshed first so CanStart and the hint agree about whether Start is available.
     private void RefuseStart()
     {
-        Diagnostics.ErrorLog.WriteLine($"{DateTime.Now:u} [Start] Refused: Start reached with no media " +
+        Diagnostics.ErrorLog.WriteLine($"{DateTime.UtcNow:u} [Start] Refused: Start reached with no media " +
                                        $"(CanStart={CanStart}, folders={Folders.Count}, scanning={IsScanning}).");
         RefreshWallState();
         // Set after RefreshWallState, which would otherwise overwrite the hint with its own
@@ -820,7 +820,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
             catch (Exception ex)
             {
                 // One unreadable file only loses its preview; the loop goes on to the rest.
-                Diagnostics.ErrorLog.WriteLine($"{DateTime.Now:u} [Thumbnail] {item.FilePath}: {ex.Message}");
+                Diagnostics.ErrorLog.WriteLine($"{DateTime.UtcNow:u} [Thumbnail] {item.FilePath}: {ex.Message}");
             }
         }
     }

@@ -81,12 +81,13 @@ public sealed class PresetPreview : UserControl
         {
             // Detaching from the old collection stops a replaced collection from still triggering
             // rebuilds on this control.
-            oldCollection.CollectionChanged -= preview.OnCollectionChanged;
+            CollectionChangedEventManager.RemoveHandler(oldCollection, preview.OnCollectionChanged);
         }
 
         if (e.NewValue is INotifyCollectionChanged newCollection)
         {
-            newCollection.CollectionChanged += preview.OnCollectionChanged;
+            // A weak subscription, so a long-lived collection does not keep a discarded preview alive.
+            CollectionChangedEventManager.AddHandler(newCollection, preview.OnCollectionChanged);
         }
 
         preview.Rebuild();
