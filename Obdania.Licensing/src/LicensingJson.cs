@@ -16,12 +16,11 @@ public static class LicensingJson
     {
         // Converters added here apply to every wire type that uses these options, including nested
         // DateTime fields.
-        var options = new JsonSerializerOptions
+        return new JsonSerializerOptions
         {
             DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
             Converters = { new TolerantDateTimeConverter() },
         };
-        return options;
     }
 
     /// <summary>
