@@ -152,8 +152,8 @@ public class ThumbnailCache
             // Files the default codec can't handle are decoded through ImageMagick
             if (HeicDecoder.RequiresMagickDecoding(filePath))
             {
-                var imgWithFilter = HeicDecoder.DecodeWithMagick(filePath, optimalSize);
-                return ApplyFilter(imgWithFilter, filter);
+                var decoded = HeicDecoder.DecodeWithMagick(filePath, optimalSize);
+                return ApplyFilter(decoded, filter);
             }
 
             // Use BitmapImage - faster for content preview and grid display
