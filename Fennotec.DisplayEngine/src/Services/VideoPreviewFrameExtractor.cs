@@ -151,7 +151,7 @@ public sealed class VideoPreviewFrameExtractor
 
         var tier = videoTier ?? VideoExtensions.TierFor(Path.GetExtension(filePath));
 
-        var decoded = await Task.Run(() => DecodeWithFallback(filePath, tier), ct).ConfigureAwait(false);
+        var decoded = await Task.Run(() => DecodePreviewFrame(filePath, tier), ct).ConfigureAwait(false);
         if (decoded is not null)
         {
             // The PNG is written before the memory set; a failed write is swallowed, so the frame
@@ -285,7 +285,7 @@ public sealed class VideoPreviewFrameExtractor
     /// pick a random mid-point, seek, pull the frame, converted via the
     /// video-processing MFT (so it's always RGB32).
     /// </summary>
-    private BitmapSource? DecodeWithFallback(string filePath, VideoTier? tier)
+    private BitmapSource? DecodePreviewFrame(string filePath, VideoTier? tier)
     {
         try
         {
@@ -432,7 +432,7 @@ public sealed class VideoPreviewFrameExtractor
                 return;
             }
 
-            // Started only once per process; a failure throws, and DecodeWithFallback turns that
+            // Started only once per process; a failure throws, and DecodePreviewFrame turns that
             // into a null result.
             int hr = MFStartup(0x0002_0070, 0x0000_0001); // MF_VERSION, MFSTARTUP_LITE
             if (hr < 0)
@@ -810,7 +810,7 @@ public sealed class VideoPreviewFrameExtractor
         // bypasses the store entirely and writes nothing to it.
         if (timestampSeconds is null)
         {
-            return DecodeWithFallback(filePath, tier ?? VideoExtensions.TierFor(Path.GetExtension(filePath)));
+            return DecodePreviewFrame(filePath, tier ?? VideoExtensions.TierFor(Path.GetExtension(filePath)));
         }
 
         try
