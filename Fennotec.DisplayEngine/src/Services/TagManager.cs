@@ -291,9 +291,9 @@ public partial class TagManager : ObservableObject
 
         {
 
-            var it = new ImageTag(hash, imagePath, tag.Id);
+            var imageTag = new ImageTag(hash, imagePath, tag.Id);
 
-            ImageTags.Add(it);
+            ImageTags.Add(imageTag);
 
             SaveImageTags();
 
