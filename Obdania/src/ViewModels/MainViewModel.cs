@@ -250,8 +250,7 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
     // Licensing is informative, not blocking: a notice says where the entitlement stands, but
     // the control surface stays available — settings, license entry and an already-running
-    // slideshow. What the notice is and where it appears are decided in
-    // LICENSING_NOTICE_CONTRACT.md.
+    // slideshow.
     [ObservableProperty] private string _licenseNotice = string.Empty;
     [ObservableProperty] private bool _showLicenseNotice;
     [ObservableProperty] private bool _isLicenseNoticeProminent;
@@ -586,11 +585,11 @@ public partial class MainViewModel : ObservableObject, IDisposable
 
         // Recovery says resume; the scan says whether there is anything to play. With nothing
         // to play, the screens go to the holding screen instead.
-        var action2 = action == StartupAction.ResumePlayback && _media.Count == 0
+        var effectiveAction = action == StartupAction.ResumePlayback && _media.Count == 0
             ? StartupAction.ShowHoldingScreen
             : action;
 
-        switch (action2)
+        switch (effectiveAction)
         {
             case StartupAction.ResumePlayback:
                 Start();
@@ -923,8 +922,8 @@ public partial class MainViewModel : ObservableObject, IDisposable
             _ => string.Empty
         };
 
-        // Per LICENSING_NOTICE_CONTRACT.md: prominent when there's something to act
-        // on — and for a trial only in its final days.
+        // Prominent when there's something to act on — and for a trial only in its
+        // final days.
         IsLicenseNoticeProminent =
             decision.State is EntitlementState.Unlicensed or EntitlementState.TrialExpired or EntitlementState.InGrace
                 or EntitlementState.Expired or EntitlementState.Revoked ||
