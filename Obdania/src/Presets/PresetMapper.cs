@@ -30,7 +30,7 @@ public static class PresetMapper
 
         // Photo seconds: config override, else the brand's timing for this preset, else the
         // preset's own; then clamped to 3..30. A hand-edited 0 plays at 3, and 120 plays at 30.
-        var plan = new EnginePlan(
+        return new EnginePlan(
             preset.Mode,
             preset.Layout,
             Math.Clamp(config.PhotoSeconds ?? DefaultSecondsFor(preset), MinPhotoSeconds, MaxPhotoSeconds),
@@ -46,7 +46,6 @@ public static class PresetMapper
             Transition = TransitionStyles.FromRawValue(config.Transition) ?? DefaultTransition,
             PreventSamePhotoOnTwoScreens = config.PreventSamePhotoOnTwoScreens,
         };
-        return plan;
     }
 
     /// <summary>Maps the chooser's photo order onto the engine's sort mode;
