@@ -6,6 +6,7 @@ using Obdania.Configuration;
 using Obdania.Branding;
 using Obdania.Diagnostics;
 using Obdania.Licensing;
+using Obdania.Presets;
 using Obdania.Services;
 using Obdania.Updates;
 
@@ -51,7 +52,7 @@ public partial class SettingsViewModel : ObservableObject
     private PhotoOrder _order;
 
     [ObservableProperty]
-    private double _transitionSeconds = 0.25;
+    private double _transitionSeconds = PresetMapper.DefaultTransitionSeconds;
 
     [ObservableProperty]
     private TransitionStyle _transition = TransitionStyle.KenBurns;
@@ -84,7 +85,7 @@ public partial class SettingsViewModel : ObservableObject
         Order = _config.Order;
         // Null in config falls back to the same 0.25 as the field default. Values outside 0–2 from
         // the file are not clamped here.
-        TransitionSeconds = _config.TransitionSeconds ?? 0.25;
+        TransitionSeconds = _config.TransitionSeconds ?? PresetMapper.DefaultTransitionSeconds;
         // A raw value FromRawValue doesn't recognise gives null, which falls back to Ken Burns
         // rather than failing to open the page.
         Transition = TransitionStyles.FromRawValue(_config.Transition) ?? TransitionStyle.KenBurns;
@@ -218,12 +219,12 @@ public partial class SettingsViewModel : ObservableObject
     /// <summary>The slider's own range: zero is an instant swap, two seconds
     /// the longest handover. <see cref="TransitionSeconds"/> itself stays the
     /// authoritative value.</summary>
-    public double MinTransitionSeconds => 0.0;
+    public double MinTransitionSeconds => PresetMapper.MinTransitionSeconds;
 
     /// <summary>
-    /// Matches the upper bound of the clamp in OnTransitionSecondsChanged; change both together.
+    /// The same upper bound as the clamp in OnTransitionSecondsChanged.
     /// </summary>
-    public double MaxTransitionSeconds => 2.0;
+    public double MaxTransitionSeconds => PresetMapper.MaxTransitionSeconds;
 
     /// <summary>A live readout of where the slider is, so the value isn't only
     /// visible indirectly through how the picture moves.</summary>
@@ -493,7 +494,7 @@ public partial class SettingsViewModel : ObservableObject
     {
         // Clamped to 0–2 only on the way to disk, so the property itself can hold, say, 3.5 while
         // 2.0 is saved; the readout still shows 3.50 until the page is reopened.
-        Persist(c => c.TransitionSeconds = Math.Clamp(value, 0.0, 2.0));
+        Persist(c => c.TransitionSeconds = Math.Clamp(value, PresetMapper.MinTransitionSeconds, PresetMapper.MaxTransitionSeconds));
         // TransitionLine is computed from TransitionSeconds, so it has to be raised by hand here.
         OnPropertyChanged(nameof(TransitionLine));
     }
