@@ -115,7 +115,7 @@ public partial class BrandingViewModel : ObservableObject
         // that would then be thrown away.
         if (!CanChange) return;
 
-        var path = _pickFile("Images|*.png;*.jpg;*.jpeg;*.bmp;*.gif;*.webp;*.tif;*.tiff|All files|*.*");
+        var path = _pickFile(LogoImporter.PickerFilter);
         // The default picker returns null on cancel; a blank path from a supplied picker is
         // treated the same way, leaving the branding unchanged.
         if (string.IsNullOrWhiteSpace(path)) return; // the player backed out
