@@ -84,7 +84,7 @@ public partial class CollageSlideshowSettingsStore : ObservableObject
         var next = FlowColumnAdjustment + delta;
         // Clamps to -6..+6, so a delta of +3 from 5 gives 6; a change that lands on the current
         // value raises no change event and does not save.
-        FlowColumnAdjustment = Math.Min(6, Math.Max(-6, next));
+        FlowColumnAdjustment = Math.Min(CollageSlideshowSettings.FlowColumnAdjustmentMax, Math.Max(CollageSlideshowSettings.FlowColumnAdjustmentMin, next));
     }
 
     /// <summary>Flip scroll direction.</summary>

@@ -43,7 +43,7 @@ namespace Fennotec.DisplayEngine.Models
         /// Hand-written rather than generated so the setter can clamp; 0.5 lies inside the allowed
         /// range.
         /// </summary>
-        private double _phasedDelaySeconds = 0.5;
+        private double _phasedDelaySeconds = PhaseDelay.Default;
 
         /// <summary>
         /// Gap between adjacent monitors' image transitions in <see cref="SyncMode.Phased"/>
@@ -56,7 +56,7 @@ namespace Fennotec.DisplayEngine.Models
             {
                 // Out-of-range input is stored clamped: 0 becomes 0.1 and 12 becomes 5, and a
                 // value equal after clamping raises no change and no save.
-                var clamped = Math.Clamp(value, 0.1, 5.0);
+                var clamped = Math.Clamp(value, PhaseDelay.Minimum, PhaseDelay.Maximum);
                 if (SetProperty(ref _phasedDelaySeconds, clamped))
                 {
                     Save();
@@ -219,7 +219,7 @@ namespace Fennotec.DisplayEngine.Models
             EscBehavior = EscBehavior.StopAll;
             DuplicateAvoidance = true;
             SyncMode = SyncMode.Synchronized;
-            PhasedDelaySeconds = 0.5;
+            PhasedDelaySeconds = PhaseDelay.Default;
             AutoDividePhaseDelay = false;
             FirstDisplayDeviceName = string.Empty;
             HasShownMultiMonitorTip = false;
