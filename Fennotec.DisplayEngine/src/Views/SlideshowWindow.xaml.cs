@@ -152,7 +152,7 @@ public partial class SlideshowWindow : Window
         // 20 caps the lean at 8°.
         flip.ScaleX = Math.Max(0.0, Math.Cos(angleRadians));
         flip.ScaleY = 1.0;
-        flipSkew.AngleY = -Math.Sin(angleRadians) * 0.4 * 20.0;
+        flipSkew.AngleY = -Math.Sin(angleRadians) * TransitionMotion.FlipPerspective * 20.0;
         flipSkew.AngleX = 0.0;
 
         var (dx, dy) = motion.Offset(incoming, width, height);
