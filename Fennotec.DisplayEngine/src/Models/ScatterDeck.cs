@@ -13,8 +13,8 @@ public static class ScatterDeck
     /// Returns the evicted drop, or null if nothing fell off -- so the caller can drop
     /// its own state for it too.
     /// </summary>
-    public static Fennotec.DisplayEngine.Models.CollageDrop AppendAndTrim(
-        List<Fennotec.DisplayEngine.Models.CollageDrop> drops, Fennotec.DisplayEngine.Models.CollageDrop drop, int max)
+    public static CollageDrop AppendAndTrim(
+        List<CollageDrop> drops, CollageDrop drop, int max)
     {
         // The end of the list is the top of the deck, the card drawn last and shown in front.
         drops.Add(drop);
@@ -31,7 +31,7 @@ public static class ScatterDeck
     /// touch display raises whatever is under the operator's hand. No-op on an id
     /// that's already on top or unknown.
     /// </summary>
-    public static void Raise(List<Fennotec.DisplayEngine.Models.CollageDrop> drops, Guid id)
+    public static void Raise(List<CollageDrop> drops, Guid id)
     {
         var index = drops.FindIndex(d => d.Id == id);
         // Moving the top card would leave the list unchanged, so it returns early.
@@ -45,7 +45,7 @@ public static class ScatterDeck
     /// Lifts the top card out of the deck to start dragging it, and hands it back.
     /// Null when the deck is empty.
     /// </summary>
-    public static Fennotec.DisplayEngine.Models.CollageDrop LiftTop(List<Fennotec.DisplayEngine.Models.CollageDrop> drops)
+    public static CollageDrop LiftTop(List<CollageDrop> drops)
     {
         if (drops.Count == 0) return null;
         // The card is removed from the deck, so during a drag it is held only by the caller.

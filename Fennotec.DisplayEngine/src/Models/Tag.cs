@@ -91,8 +91,7 @@ public class Tag : IEquatable<Tag>
         {
             // ColorConverter also accepts named colours such as "Blue" and short forms, not only
             // the two hex shapes listed above.
-            var color = (Color)ColorConverter.ConvertFromString(ColorHex);
-            return color;
+            return (Color)ColorConverter.ConvertFromString(ColorHex);
         }
         catch
         {
