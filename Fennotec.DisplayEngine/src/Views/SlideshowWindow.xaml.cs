@@ -885,18 +885,18 @@ public partial class SlideshowWindow : Window
         menu.Items.Add(reverseItem);
         menu.Items.Add(new Separator());
         var mgr = SlideshowManager.Instance;
-        bool isH = mgr.EffectiveFlowOrientation(ViewModel) == FlowOrientation.Horizontal;
+        bool isHorizontal = mgr.EffectiveFlowOrientation(ViewModel) == FlowOrientation.Horizontal;
         // Reversed scrolling means Right in horizontal orientation and Up in vertical; exactly one
         // of these two items is checked.
-        menu.Items.Add(MakeScrollCheckItem(isH ? "Scroll Right" : "Scroll Up", store.FlowScrollReversed, () => store.FlowScrollReversed = true));
-        menu.Items.Add(MakeScrollCheckItem(isH ? "Scroll Left" : "Scroll Down", !store.FlowScrollReversed, () => store.FlowScrollReversed = false));
+        menu.Items.Add(MakeScrollCheckItem(isHorizontal ? "Scroll Right" : "Scroll Up", store.FlowScrollReversed, () => store.FlowScrollReversed = true));
+        menu.Items.Add(MakeScrollCheckItem(isHorizontal ? "Scroll Left" : "Scroll Down", !store.FlowScrollReversed, () => store.FlowScrollReversed = false));
         menu.Items.Add(new Separator());
         menu.Items.Add(MakeScrollCheckItem("Bidirectional", store.FlowScrollBidirectional, () => store.FlowScrollBidirectional = !store.FlowScrollBidirectional));
         menu.Items.Add(new Separator());
         // Orientation: this slideshow's per-window override.
         menu.Items.Add(new MenuItem { Header = "Orientation", IsEnabled = false });
-        menu.Items.Add(MakeScrollCheckItem("Vertical", !isH, () => mgr.SetFlowOrientation(FlowOrientation.Vertical, ViewModel)));
-        menu.Items.Add(MakeScrollCheckItem("Horizontal", isH, () => mgr.SetFlowOrientation(FlowOrientation.Horizontal, ViewModel)));
+        menu.Items.Add(MakeScrollCheckItem("Vertical", !isHorizontal, () => mgr.SetFlowOrientation(FlowOrientation.Vertical, ViewModel)));
+        menu.Items.Add(MakeScrollCheckItem("Horizontal", isHorizontal, () => mgr.SetFlowOrientation(FlowOrientation.Horizontal, ViewModel)));
         menu.Items.Add(new Separator());
         menu.Items.Add(new MenuItem { Header = "Speed", IsEnabled = false });
         // The stored speed is mapped to its nearest preset, so a speed between presets still
