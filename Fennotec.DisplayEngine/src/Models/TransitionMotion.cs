@@ -19,7 +19,7 @@ public readonly struct TransitionMotion : IEquatable<TransitionMotion>
     /// </summary>
     public const double ZoomOvershoot = 0.08;
     /// <summary>
-    /// Not read by any of the members below; the window's flip skew reads it.
+    /// The lean of the window's flip skew; none of the members below read it.
     /// </summary>
     public const double FlipPerspective = 0.4;
 
