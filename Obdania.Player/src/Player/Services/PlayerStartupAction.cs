@@ -1,6 +1,6 @@
 namespace Obdania.Player.Services;
 
-/// <summary>What the Player should launch into, as decided by <see cref="PlayerStartupRouter"/>.</summary>
+/// <summary>What the Player should launch into, as decided by <see cref="PlayerStartupDecision"/>.</summary>
 public enum PlayerStartupAction
 {
     /// <summary>

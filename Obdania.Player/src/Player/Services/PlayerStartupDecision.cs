@@ -3,7 +3,7 @@ using Fennotec.DisplayEngine.Bundles;
 namespace Obdania.Player.Services
 {
     /// <summary>
-    /// What the Player does with whatever <see cref="BundleLocator"/> handed it: play,
+    /// What the Player does with whatever <see cref="BundleReader"/> handed it: play,
     /// or hold.
     /// </summary>
     public static class PlayerStartupDecision
