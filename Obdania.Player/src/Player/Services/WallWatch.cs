@@ -3,8 +3,8 @@ using System.Windows;
 namespace Obdania.Player.Services;
 
 /// <summary>
-/// Lets the Menu notice when a playback window closes without its knowledge. A close the Menu
-/// caused itself, to set the plan on screen, is deliberate, and is not a wall being lost.
+/// Lets the player notice when a playback window closes without its knowledge. A close the player
+/// caused itself, to change what is on screen, is deliberate, and is not a wall being lost.
 /// </summary>
 public sealed class WallWatch
 {
@@ -27,13 +27,13 @@ public sealed class WallWatch
         }
         finally
         {
+            // The count is restored even if the close throws.
             --_deliberate;
         }
     }
 
     internal void OnWallClosed()
     {
-        // The count is restored even if the close throws.
         if (_deliberate == 0)
         {
             WallLost?.Invoke();
