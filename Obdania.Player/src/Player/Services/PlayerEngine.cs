@@ -56,7 +56,7 @@ namespace Obdania.Player.Services
         private bool _pendingVideoFailure;
         private bool _disposed;
 
-        // What a teacher chose, carried across every advance and every save so a move keeps
+        // What an operator chose, carried across every advance and every save so a move keeps
         // the style it was set to. Null until they have chosen one.
         private PlayerStyle? _chosenStyle;
 
@@ -66,7 +66,7 @@ namespace Obdania.Player.Services
 
         /// <summary>
         /// Style is what goes up first, while chosenStyle is only what gets saved; the two can
-        /// differ until a teacher picks one.
+        /// differ until an operator picks one.
         /// </summary>
         public PlayerEngine(OpenedBundle bundle, PlayerStyle style = PlayerStyle.Classic, PlayerStyle? chosenStyle = null)
         {
@@ -126,7 +126,7 @@ namespace Obdania.Player.Services
                     w.Show();
                     _windows.Add(w);
                 }
-                // The wall a teacher asked for must be the window they see.
+                // The wall an operator asked for must be the window they see.
                 ForegroundActivation.Bring(_windows.FirstOrDefault());
                 ShowCurrent();
                 // ShowCurrent starts a video on every new window, so a held state pauses them again.
@@ -439,7 +439,7 @@ namespace Obdania.Player.Services
             var item = CurrentItem();
             if (item == null) return;
 
-            // The live place, not just the one the teacher stopped on.
+            // The live place, not just the one the operator stopped on.
             SavePlace();
 
             var video = item.Video;

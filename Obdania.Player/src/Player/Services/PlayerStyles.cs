@@ -36,7 +36,7 @@ namespace Obdania.Player.Services
 
         /// <summary>
         /// The stable token a control panel sends. Deliberately not derived from the
-        /// enum name: a rename should break a test, not the teacher's saved choice.
+        /// enum name: a rename should break a test, not the operator's saved choice.
         /// </summary>
         public static string Id(this PlayerStyle style) => style switch
         {
@@ -78,7 +78,7 @@ namespace Obdania.Player.Services
         }
 
         /// <summary>
-        /// The look actually put up at startup: the teacher's saved choice when there is one,
+        /// The look actually put up at startup: the operator's saved choice when there is one,
         /// otherwise what the bundle asks for.
         /// </summary>
         public static PlayerStyle Initial(string? savedStyleId, SlideshowDisplayMode mode, CollageLayout layout) =>

@@ -21,7 +21,7 @@ namespace Obdania.Player.Services
         [JsonPropertyName("saved_utc")]
         public DateTime SavedUtc { get; set; }
 
-        /// <summary>The layout the teacher had chosen, as the player names it.</summary>
+        /// <summary>The layout the operator had chosen, as the player names it.</summary>
         [JsonPropertyName("style")]
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public string? Style { get; set; }
