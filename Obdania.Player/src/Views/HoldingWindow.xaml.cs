@@ -1,15 +1,10 @@
 using System;
-using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using Obdania.Branding;
 
 namespace Obdania.Views;
 
-[SuppressMessage(
-    "Naming",
-    "CA1711:Identifiers should not have incorrect suffix",
-    Justification = "Window matches the required architecture/class name.")]
 public partial class HoldingWindow : Window
 {
     /// <summary>
