@@ -55,7 +55,7 @@ namespace Obdania.Player.Services
         /// <summary>
         /// Matching ignores case; an unknown or null id returns null.
         /// </summary>
-        public static PlayerStyle? FromId(string id)
+        public static PlayerStyle? FromId(string? id)
         {
             foreach (var style in All)
             {
@@ -82,6 +82,6 @@ namespace Obdania.Player.Services
         /// otherwise what the bundle asks for.
         /// </summary>
         public static PlayerStyle Initial(string? savedStyleId, SlideshowDisplayMode mode, CollageLayout layout) =>
-            FromId(savedStyleId!) ?? From(mode, layout);
+            FromId(savedStyleId) ?? From(mode, layout);
     }
 }
