@@ -542,8 +542,8 @@ public static class BundleWriter
                 Sha256 = request.EmitSha256 ? record.Sha256 : null,
                 DurationSeconds = inspection.DurationSeconds is > 0 ? inspection.DurationSeconds : null,
                 Container = BundleContainers.FromExtension(record.Path),
-                VideoCodec = inspection.VideoCodec ?? "unknown",
-                AudioCodec = inspection.HasAudio ? inspection.AudioCodec ?? "unknown" : "none",
+                VideoCodec = inspection.VideoCodec ?? BundleContainers.UnknownCodec,
+                AudioCodec = inspection.HasAudio ? inspection.AudioCodec ?? BundleContainers.UnknownCodec : BundleContainers.NoAudio,
                 HasAudio = inspection.HasAudio,
             };
             result.AssetFilesWritten++;
