@@ -48,7 +48,7 @@ public static class BundleReader
             return BundleOpenResult.Failed(
                 new BundleError(BundleErrorCode.NotABundle, "No bundle.json at this path.") { Path = root }, reports, null);
 
-        // 1. Manifest.
+        // Manifest.
         string json;
         try { json = File.ReadAllText(manifestPath); }
         catch (Exception ex)
@@ -86,7 +86,7 @@ public static class BundleReader
             return BundleOpenResult.Failed(new BundleError(BundleErrorCode.ManifestMalformed,
                 "min_reader_version is required.") { Path = root, JsonPath = "$.min_reader_version" }, reports, null);
 
-        // 2. Version dispatch. min_reader_version is the refuse-to-open gate; format_version alone
+        // Version dispatch. min_reader_version is the refuse-to-open gate; format_version alone
         // would let a future bundle open and silently behave like v1.
         if (manifest.MinReaderVersion.Value > 1)
             return BundleOpenResult.Failed(new BundleError(BundleErrorCode.UnsupportedFutureVersion,
@@ -103,7 +103,7 @@ public static class BundleReader
             return BundleOpenResult.Failed(new BundleError(BundleErrorCode.ManifestMalformed,
                 "items is required.") { Path = root, JsonPath = "$.items" }, reports, null);
 
-        // 3. Forward compatibility: note unknown members, ignore them.
+        // Forward compatibility: note unknown members, ignore them.
         ReportUnknownMembers(manifest, reports);
 
         var playback = BundleManifestMapper.ReadPlayback(manifest.Playback, reports);

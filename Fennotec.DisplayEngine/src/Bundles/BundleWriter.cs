@@ -46,7 +46,7 @@ public static class BundleWriter
                 "No destination directory.");
         }
 
-        // 1. Preflight.
+        // Preflight.
         var includeOriginals = request.IncludeOriginals
                                ?? request.Flavor == BundleFlavor.WithPlayer;
 
@@ -56,7 +56,7 @@ public static class BundleWriter
                 !Directory.Exists(request.PlayerPayloadDirectory))
             {
                 return BundleWriteResult.Failed(BundleWriteErrorCode.PlayerPayloadMissing,
-                    "A with-player export needs a player payload directory. (M4 produces the real one.)");
+                    "A with-player export needs a player payload directory.");
             }
 
             // The manifest below is written with MinReaderVersion 1. A bundled player that reads
@@ -71,7 +71,7 @@ public static class BundleWriter
             }
         }
 
-        // 2. Scan.
+        // Scan.
         progress?.Report(new BundleWriteProgress(BundleWritePhase.Scanning, 0, 0, null));
         // The sources come back as full paths with no repeats, files first and then each folder's
         // files in sorted order. That order decides which copy wins the content dedupe below.
@@ -88,7 +88,7 @@ public static class BundleWriter
         var shortIndex = new Dictionary<string, List<SourceRecord>>(StringComparer.Ordinal);
         var byHash = new Dictionary<string, SourceRecord>(StringComparer.Ordinal);
 
-        // 3. Hash each file with SHA-256 and dedupe.
+        // Hash each file with SHA-256 and dedupe.
         var hashed = 0;
         foreach (var path in sourcePaths)
         {
@@ -149,7 +149,7 @@ public static class BundleWriter
             group.Add(record);
         }
 
-        // 4. Resolve ids: collisions extend that item to 32 hex and report it.
+        // Resolve ids: collisions extend that item to 32 hex and report it.
         foreach (var (shortId, group) in shortIndex)
         {
             // A unique short id stays as the item id, the same value SourceRecord starts with.
@@ -182,7 +182,7 @@ public static class BundleWriter
         var result = BundleWriteResult.Ok(
             Path.Combine(request.DestinationDirectory, request.BundleFolderName), reports);
 
-        // 5+6. Stage the bundle, then write each item's tiers, with-player copy and manifest.
+        // Stage the bundle, then write each item's tiers, with-player copy and manifest.
         string partialPath;
         try
         {
@@ -277,7 +277,7 @@ public static class BundleWriter
                 }
             }
 
-            // 7. bundle.json, the one manifest for the folder.
+            // bundle.json, the one manifest for the folder.
             progress?.Report(new BundleWriteProgress(BundleWritePhase.WritingManifest, written, records.Count, null));
 
             var playback = request.Playback ?? new BundlePlaybackPreferences();
@@ -339,7 +339,7 @@ public static class BundleWriter
                 Items = items,
             };
 
-            // 8. Write bundle.json into the staging folder, then move the folder to its final name.
+            // Write bundle.json into the staging folder, then move the folder to its final name.
             WriteManifest(manifest, Path.Combine(partialPath, "bundle.json"));
             // The README reads the finished manifest for its title, item count and creation time,
             // so it is written after it.
