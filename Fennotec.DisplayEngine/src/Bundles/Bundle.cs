@@ -203,8 +203,7 @@ public sealed class OpenedBundle
     {
         // A single list serves as both the selection and the folder. The order is forced to
         // Sequential so the engine does not re-sort the already-resolved bundle order.
-        IReadOnlyList<ImageItem> images = CreateImageItems();
-        List<ImageItem> imageList = new(images);
+        List<ImageItem> imageList = new(CreateImageItems());
         return new SlideshowStartOptions
         {
             Images = imageList,

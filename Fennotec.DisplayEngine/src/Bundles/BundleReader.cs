@@ -75,7 +75,7 @@ public static class BundleReader
         // The format string must match exactly, case included.
         if (!string.Equals(manifest.Format, "obdania.bundle", StringComparison.Ordinal))
             return BundleOpenResult.Failed(new BundleError(BundleErrorCode.ManifestMalformed,
-                $"format is '{manifest.Format}', expected '{"obdania.bundle"}'.")
+                $"format is '{manifest.Format}', expected 'obdania.bundle'.")
             { Path = root, JsonPath = "$.format" }, reports, null);
 
         if (manifest.FormatVersion == null)
@@ -90,7 +90,7 @@ public static class BundleReader
         // would let a future bundle open and silently behave like v1.
         if (manifest.MinReaderVersion.Value > 1)
             return BundleOpenResult.Failed(new BundleError(BundleErrorCode.UnsupportedFutureVersion,
-                $"Bundle requires reader version {manifest.MinReaderVersion.Value}; this reader is version {1}.")
+                $"Bundle requires reader version {manifest.MinReaderVersion.Value}; this reader is version 1.")
             {
                 Path = root,
                 RequiredReaderVersion = manifest.MinReaderVersion.Value,
