@@ -4,8 +4,8 @@ using Fennotec.DisplayEngine.Services;
 namespace Fennotec.DisplayEngine.Bundles;
 
 /// <summary>
-/// Maps the <c>manifest.json</c> content blocks (<c>playback</c>, <c>display</c>,
-/// <c>branding</c>) between their on-disk shape (<see cref="BundleManifestJson"/> and
+/// Maps the <c>bundle.json</c> content blocks (<c>playback</c>, <c>display</c>,
+/// <c>branding</c>) between their on-disk shape (<see cref="BundleManifest"/> and
 /// friends) and the strongly typed preference / model objects the app uses — and writes
 /// that shape back out when a bundle is exported.
 ///
@@ -490,7 +490,7 @@ public static class BundleManifestMapper
     }
 
     /// <summary>
-    /// Maps a manifest <c>layout[].kind</c> string to a <see cref="MediaType"/>. An absent or
+    /// Maps a manifest <c>items[].media_type</c> string to a <see cref="MediaType"/>. An absent or
     /// blank value defaults to <see cref="MediaType.Image"/>; an unrecognized value yields
     /// <see langword="null"/>.
     /// </summary>
@@ -694,7 +694,7 @@ public static class BundleManifestMapper
     }
 
     /// <summary>
-    /// Writes a <see cref="MediaType"/> as its manifest <c>layout[].kind</c> literal —
+    /// Writes a <see cref="MediaType"/> as its manifest <c>items[].media_type</c> literal —
     /// <see cref="MediaImage"/>, <see cref="MediaVideo"/>, or <see cref="MediaLivePhoto"/>.
     /// </summary>
     public static string WriteMediaType(MediaType mediaType) => mediaType switch

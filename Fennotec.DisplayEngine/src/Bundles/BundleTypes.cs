@@ -6,7 +6,7 @@ namespace Fennotec.DisplayEngine.Bundles;
 /// </summary>
 public enum BundleErrorCode
 {
-    /// <summary>The selected item is not a <c>manifest.json</c> file.</summary>
+    /// <summary>The selected item is not a <c>bundle.json</c> file.</summary>
     NotABundle,
 
     /// <summary>The manifest could not be opened.</summary>
